@@ -1,0 +1,4 @@
+using Jalrinix.WorkOrder;
+
+var app = await WorkOrderHttpApiHostModule.BuildAsync(args);
+await app.RunAsync();
