@@ -64,7 +64,17 @@ public class WorkOrderApplicationAutoMapperProfile : Profile
         CreateMap<OrderTransformation, OrderTransformDto>(MemberList.Destination)
             .ForMember(x=>x.Records,x=> x.Ignore());
 
-        CreateMap<Order, SourceDto>(MemberList.Destination);
+        // The source tree's flags are set by the caller after mapping.
+        CreateMap<Order, SourceDto>(MemberList.Destination)
+            .ForMember(x => x.OrderId, x => x.MapFrom(o => o.Id))
+            .ForMember(x => x.OrderNumber, x => x.MapFrom(o => o.Code))
+            .ForMember(x => x.IsSource, x => x.Ignore())
+            .ForMember(x => x.IsCanCreateOrder, x => x.Ignore());
+        CreateMap<Extensions.ChildObjDto<System.Guid>, SourceDto>(MemberList.Destination)
+            .ForMember(x => x.OrderId, x => x.MapFrom(o => o.Id))
+            .ForMember(x => x.OrderNumber, x => x.MapFrom(o => o.Code))
+            .ForMember(x => x.IsSource, x => x.Ignore())
+            .ForMember(x => x.IsCanCreateOrder, x => x.Ignore());
 
         CreateMap<OrderLog, OrderLogDto>(MemberList.Destination)
             .ForMember(x=>x.OperatorUser,x=>x.Ignore());

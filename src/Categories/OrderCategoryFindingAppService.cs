@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Threading.Tasks;
-using Jalrinix.AbpFlowable.Categories;
 using Jalrinix.DynamicForm.Tags;
 using Jalrinix.WorkOrder.Categories.Dtos;
 using Volo.Abp.Application.Dtos;

@@ -5,19 +5,10 @@ using System.Security.Claims;
 using System.Threading.Tasks;
 using DataPipeline.Application.Contracts.OrgaizationUnits;
 using Jalrinix.AbpExtensions.ErrorCodes;
-using Jalrinix.AbpExtensions.Files;
 using Jalrinix.AbpExtensions.Users;
 using Jalrinix.AbpExtensions.Users.Extensions;
-using Jalrinix.WorkOrder.Categorys;
-using Jalrinix.WorkOrder.DynamicForm;
-using Jalrinix.WorkOrder.Files;
-using Jalrinix.WorkOrder.OrderExtentions;
-using Jalrinix.WorkOrder.Orders.Repositories;
-using Jalrinix.WorkOrder.Patrols;
 using Jalrinix.WorkOrder.Processing;
-using Jalrinix.WorkOrder.SparePart;
 using Jalrinix.WorkOrder.Users;
-using Jalrinix.WorkOrder.WorkOrders.Dtos;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Caching.Distributed;
 using Volo.Abp.Application.Dtos;
@@ -25,10 +16,8 @@ using Volo.Abp.Uow;
 using Jalrinix.AbpExtensions;
 using Jalrinix.DynamicForm.FormDatas;
 using Jalrinix.DynamicForm.FormInstances;
-using Jalrinix.WorkOrder.Processing.Repositories;
 using Jalrinix.WebChat.Chat;
 using Jalrinix.WebChat.Users;
-using Jalrinix.WorkOrder.WorkOrders.Managers;
 
 #nullable disable
 namespace Jalrinix.WorkOrder.Orders;
@@ -96,46 +85,24 @@ public partial class OrderAppService : WorkOrderAppService, IOrderAppService
             ?.FullDisplayName;
     }
 
-    [Authorize("WorkOrder.Order.Create")]
-    public async Task<WorkOrderDto> CreateAsync(CreateWorkOrderDto input)
+    /// <summary>
+    /// Creates the order's dynamic-form instance and records the form and the instance on the order.
+    /// </summary>
+    private async Task<FormInstanceDto> SetOrderFormInstance(Guid dynamicFormId, Order order)
     {
-        var order = await _orderManager.Generate(input.Name,
-                                                 input.Description,
-                                                 input.Contacts,
-                                                 input.ContactNumber,
-                                                 input.Preferential,
-                                                 input.PlanStartTime,
-                                                 input.PlanEndTime,
-                                                 input.TimeLimit,
-                                                 input.SeverityLevel,
-                                                 input.Position,
-                                                 input.Tags,
-                                                 input.CopyToUsers,
-                                                 input.Auditor,
-                                                 input.categoryId,
-                                                 input.DynamicFormId,
-                                                 orderSource: input.OrderSource,
-                                                 reason: input.PlanStartTimeResaon);
-        if (input.DynamicFormId != null)
-        {
-            var instanceDto = await SetOrderFormInstance(input.DynamicFormId.Value, order);
-            if (!input.FormDatas.IsNullOrEmpty())
-            {
-                await _formDataAppService.UpdateDataAsync(new CreateFormDataDto
-                {
-                    InstanceId = instanceDto.Id,
-                    UserName = CurrentUser.GetFullName(),
-                    Datas = input.FormDatas.Select(x => new CreateFormDataDetailDto
-                        {
-                            Name = x.Name, Value = x.Value,
-                            ExtraProperties = x.ExtraProperties.ToDictionary(o => o.Key, o => (object)o.Value)
-                        })
-                        .ToList()
-                });
-            }
-        }
+        var instanceDto = await GetFormInstance(dynamicFormId, order.Id);
+        order.SetDynamicForm(dynamicFormId, instanceDto.Id);
+        return instanceDto;
+    }
 
-        return await MapOrderToGetDtoAsync(order);
+    private async Task<FormInstanceDto> GetFormInstance(Guid formId, Guid orderId)
+    {
+        return await _formInstanceAppService.CreateAsync(new CreateFormInstanceDto()
+        {
+            FormId = formId,
+            BusinessId = orderId,
+            BusinessType = "WorkOrder"
+        });
     }
 
     [Authorize("WorkOrder.Order.Update")]

@@ -1,20 +1,16 @@
 using AutoMapper;
 using AutoMapper.Internal.Mappers;
 using DataPipeline.Application.Contracts.OrgaizationUnits;
-using Jalrinix.AbpExtensions.Caching;
 using Jalrinix.AbpExtensions.ErrorCodes;
 using Jalrinix.AbpExtensions.Users;
+using Jalrinix.AbpExtensions.Users.Extensions;
+using Jalrinix.DynamicForm.FormDatas;
 using Jalrinix.DynamicForm.FormInstances;
-using Jalrinix.DynamicForm.FormSchemes;
-using Jalrinix.DynamicForm.FormSchemes.Itmes;
-using Jalrinix.DynamicForm.MessageResults;
 using Jalrinix.Utility.String;
 using Jalrinix.WorkOrder.AbpFlowable;
 using Jalrinix.WorkOrder.AssetAndDevices;
 using Jalrinix.WorkOrder.Categories;
-using Jalrinix.WorkOrder.Orders.OrderLogs;
 using Jalrinix.WorkOrder.Processing;
-using Jalrinix.WorkOrder.Tasks;
 using Jalrinix.WorkOrder.Users;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Caching.Distributed;
@@ -32,7 +28,6 @@ using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Timing;
 using Volo.Abp.Uow;
 using Volo.Abp.Users;
-using Volo.Abp.Workflow;
 using static Jalrinix.WorkOrder.WorkOrderConsts;
 
 namespace Jalrinix.WorkOrder.Orders
@@ -46,6 +41,7 @@ namespace Jalrinix.WorkOrder.Orders
         /// back-filled orders, the workflows. If the second unit fails, the order from the first
         /// unit stays saved.
         /// </summary>
+        [Authorize("WorkOrder.Order.Create")]
         public async virtual Task<WorkOrderDto> CreateAsync(CreateWorkOrderDto input)
         {
             // Without a client token, the token is a hash of the serialized input. Two identical
@@ -290,6 +286,24 @@ namespace Jalrinix.WorkOrder.Orders
                 // The manager may return a different instance, so the saved result replaces the
                 // local variable.
                 order = await _orderManager.CreateAsync(order);
+                if (input.DynamicFormId != null)
+                {
+                    var instanceDto = await SetOrderFormInstance(input.DynamicFormId.Value, order);
+                    if (!input.FormDatas.IsNullOrEmpty())
+                    {
+                        await _formDataAppService.UpdateDataAsync(new CreateFormDataDto
+                        {
+                            InstanceId = instanceDto.Id,
+                            UserName = CurrentUser.GetFullName(),
+                            Datas = input.FormDatas.Select(x => new CreateFormDataDetailDto
+                                {
+                                    Name = x.Name, Value = x.Value,
+                                    ExtraProperties = x.ExtraProperties.ToDictionary(o => o.Key, o => (object)o.Value)
+                                })
+                                .ToList()
+                        });
+                    }
+                }
                 await uow.CompleteAsync();
             }
             #endregion

@@ -1,106 +1,37 @@
-using Jalrinix.WorkOrder.Contracts;
-using Jalrinix.WorkOrder.Contracts.Orders;
-using Jalrinix.WorkOrder.Entities;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using Jalrinix.WorkOrder.Attributes;
 using Jalrinix.WorkOrder.Categories;
-using Jalrinix.WorkOrder.Contracts.Uploaders;
-using Jalrinix.WorkOrder.Dds;
-using Jalrinix.WorkOrder.Dds.Orders;
-using Jalrinix.WorkOrder.Enums;
-using Jalrinix.WorkOrder.Flowable;
-using Jalrinix.WorkOrder.Flowable.Enums;
-using Jalrinix.WorkOrder.Forms;
-using Jalrinix.WorkOrder.Jobs;
-using Jalrinix.WorkOrder.MiniProgram.Dto;
-using Jalrinix.WorkOrder.MiniProgram.WxWork;
-using Jalrinix.WorkOrder.MiniProgram.WxInternal;
-using Jalrinix.WorkOrder.MiniProgram.WxInternal.Dto;
-using Jalrinix.WorkOrder.QuartzNetModel;
-using Jalrinix.WorkOrder.Wx;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using DataPipeline.Application.Contracts.Application.Watermarks;
-using DataPipeline.Appplication.Contracts.Application.FileStorage.Dto;
-using DataPipeline.Appplication.Contracts.Configurations.Dto;
-using DynamicForms.Pages;
-using Jalrinix.AbpExtensions.Oss.Minio;
-using Jalrinix.AbpExtensions.Urls;
 using Jalrinix.Basals;
-using Jalrinix.Basals.Hr;
-using Jalrinix.Basals.Projects;
-using Jalrinix.Basals.Reports;
-using Jalrinix.Basals.Rpa;
-using Jalrinix.Basals.Weather;
 using Jalrinix.Basals.Workflows;
-using Jalrinix.Form;
-using Jalrinix.KnowledgeManagement.Admin.Application.Contracts.Dto;
-using Jalrinix.Oss.Minio;
 using Jalrinix.Utility;
-using Jalrinix.WebChat.Application.Contracts.MiniProgram.WxChat;
 using Jalrinix.WorkOrder.AbpFlowable;
-using Jalrinix.WorkOrder.Contracts.FileAttachments;
-using Jalrinix.WorkOrder.Contracts.Forms;
-using Jalrinix.WorkOrder.Contracts.MiniProgram.Interface.WxChat;
-using Jalrinix.WorkOrder.Contracts.MiniProgram.Interface.WxMessage;
-using Jalrinix.WorkOrder.Contracts.OrderPrints;
-using Jalrinix.WorkOrder.Contracts.Orders.Domains;
-using Jalrinix.WorkOrder.Contracts.Orders.Dto;
-using Jalrinix.WorkOrder.Dds.Maximo;
-using Jalrinix.WorkOrder.Dds.Maximo.Dto;
-using Jalrinix.WorkOrder.Departments;
-using Jalrinix.WorkOrder.Domain.Shared;
-using Jalrinix.WorkOrder.Exceptions;
 using Jalrinix.WorkOrder.Extensions;
-using Jalrinix.WorkOrder.Flowable.Dtos;
-using Jalrinix.WorkOrder.FloxWorkFlows;
-using Jalrinix.WorkOrder.FormInstances;
-using Jalrinix.WorkOrder.Hr;
-using Jalrinix.WorkOrder.MiniProgram.WxWork.Dtos;
-using Jalrinix.WorkOrder.MiniProgram.WxWork.Enums;
-using Jalrinix.WorkOrder.OrderPaths;
-using Jalrinix.WorkOrder.OrderPrintFields;
-using Jalrinix.WorkOrder.OrderPrintFields.Dtos;
-using Jalrinix.WorkOrder.Projects;
-using Jalrinix.WorkOrder.Rects;
-using Jalrinix.WorkOrder.Unit;
 using Jalrinix.WorkOrder.Users;
-using Jalrinix.WorkOrder.Workflow.CreateOrders;
-using Jalrinix.WorkOrder.Workflow.DesignUrls;
-using Jalrinix.WorkOrder.Workflow.Magins;
-using Jalrinix.WorkOrder.Workflow.Modifys.Fields;
-using Jalrinix.WorkOrder.Workflow.Modifys.Magins;
-using Jalrinix.WorkOrder.Workflow.Modifys.OrderPaths;
-using Jalrinix.WorkOrder.Workflow.Modifys.Progress;
-using Jalrinix.WorkOrder.Workflow.UpdateOrders;
-using Jalrinix.WorkOrder.WxWorkmessage;
 using Jalrizo.Shared.Identity;
-using MiniProgramAuthenticationWeb.Application.Dto;
 using Jalrinix.PositionManagement.DataControl;
-using Jalrinix.PositionManagement.DataControl.Abstractions.Dtos;
-using Jalrinix.DynamicForm.Application.Contracts;
-using Jalrinix.WorkOrder.CusWorkflows;
-using Jalrinix.WorkOrder.Redis;
 using Microsoft.Extensions.Caching.Distributed;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.BackgroundJobs;
 using Volo.Abp.Caching;
-using OpenHrmForm = Jalrinix.DynamicForm.Application.Contracts.OpenHrmForm;
-using SourceDto = Jalrinix.WorkOrder.Contracts.Orders.Dto.SourceDto;
-using SourceAppService = Jalrinix.WorkOrder.Sources.SourceAppService;
+using SourceDto = Jalrinix.WorkOrder.Orders.SourceDto;
 
 namespace Jalrinix.WorkOrder.Orders;
 
 public partial class OrderAppService
 {
+    private IOrderExtensionService _orderExtensionService => LazyServiceProvider.LazyGetRequiredService<IOrderExtensionService>();
+    private IOrderAppService _orderAppService => this;
+
     /// <summary>
     /// 分页查询当前用户（或指定用户）创建的工单
     /// </summary>
@@ -205,5 +136,45 @@ public partial class OrderAppService
         return result;
     }
 
+    /// <summary>
+    /// 子工单均未被未关闭的工单作为来源时可再创建工单
+    /// </summary>
+    public async Task<bool> IsCreateByChildOrderAsync(Guid sourceId, List<Guid> childIds, Guid? orderId)
+    {
+        foreach (var childId in childIds)
+        {
+            var orders = await _orderRepository.GetListbySourceAsync(childId);
+            if (orders.Any(x => x.Id != orderId && x.Status != OrderStatus.Close && x.Status != OrderStatus.closed))
+            {
+                return false;
+            }
+        }
+        return true;
+    }
     #endregion
+
+    /// <summary>
+    /// 所选部门（可多选）及需要时的全部子级部门；未选部门时不过滤
+    /// </summary>
+    private async Task<List<Guid>> GetOrganizationUnitIdsAsync(Guid? organizationUnitId, IEnumerable<Guid> organizationUnitIds, bool? includeChildOrgs)
+    {
+        var ids = (organizationUnitIds ?? new List<Guid>()).ToList();
+        if (organizationUnitId.HasValue)
+        {
+            ids.Add(organizationUnitId.Value);
+        }
+        if (!ids.Any())
+        {
+            return null;
+        }
+        if (includeChildOrgs == true)
+        {
+            var units = (await GetAllOrganizationUnitsAsync()).Items;
+            for (var i = 0; i < ids.Count; i++)
+            {
+                ids.AddRange(units.Where(x => x.ParentId == ids[i] && !ids.Contains(x.Id)).Select(x => x.Id));
+            }
+        }
+        return ids.Distinct().ToList();
+    }
 }

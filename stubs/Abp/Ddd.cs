@@ -160,7 +160,7 @@ namespace Volo.Abp.Domain
         {
             context.Services.AddMemoryCache();
             context.Services.AddHttpContextAccessor();
-            context.Services.AddAuthorizationCore();
+            context.Services.AddAuthorization();
             context.Services.AddSingleton(typeof(Caching.IDistributedCache<>), typeof(Caching.DistributedCache<>));
         }
     }
