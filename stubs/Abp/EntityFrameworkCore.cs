@@ -28,7 +28,11 @@ namespace Volo.Abp.EntityFrameworkCore
     {
         internal IServiceProvider? ServiceProvider { get; set; }
 
-        protected AbpDbContext(DbContextOptions<TDbContext> options) : base(options) { }
+        protected AbpDbContext(DbContextOptions<TDbContext> options) : base(options)
+        {
+            ChangeTracker.Tracked += (_, e) => StampCreation(e.Entry);
+            ChangeTracker.StateChanged += (_, e) => StampCreation(e.Entry);
+        }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
@@ -42,30 +46,15 @@ namespace Volo.Abp.EntityFrameworkCore
             }
         }
 
-        public override Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess, CancellationToken cancellationToken = default)
+        /// <summary>Sets CreationTime and CreatorId of an entity when it is added, unless it has got them already.</summary>
+        private void StampCreation(EntityEntry entry)
         {
-            StampCreation();
-            return base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
-        }
-
-        public override int SaveChanges(bool acceptAllChangesOnSuccess)
-        {
-            StampCreation();
-            return base.SaveChanges(acceptAllChangesOnSuccess);
-        }
-
-        /// <summary>Sets CreationTime and CreatorId of inserted entities that have not got them yet.</summary>
-        private void StampCreation()
-        {
-            var now = ServiceProvider?.GetService<IClock>()?.Now ?? DateTime.Now;
+            if (entry.State != EntityState.Added) return;
+            if (entry.Entity is IHasCreationTime { CreationTime.Ticks: 0 })
+                entry.Property(nameof(IHasCreationTime.CreationTime)).CurrentValue = ServiceProvider?.GetService<IClock>()?.Now ?? DateTime.Now;
             var userId = ServiceProvider?.GetService<ICurrentUser>()?.Id;
-            foreach (var entry in ChangeTracker.Entries().Where(e => e.State == EntityState.Added))
-            {
-                if (entry.Entity is IHasCreationTime { CreationTime.Ticks: 0 })
-                    entry.Property(nameof(IHasCreationTime.CreationTime)).CurrentValue = now;
-                if (entry.Entity is IMayHaveCreator { CreatorId: null } && userId != null)
-                    entry.Property(nameof(IMayHaveCreator.CreatorId)).CurrentValue = userId;
-            }
+            if (entry.Entity is IMayHaveCreator { CreatorId: null } && userId != null)
+                entry.Property(nameof(IMayHaveCreator.CreatorId)).CurrentValue = userId;
         }
 
         private static string ToJson(ExtraPropertyDictionary? d) => JsonConvert.SerializeObject(d ?? new ExtraPropertyDictionary());
