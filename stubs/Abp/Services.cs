@@ -283,28 +283,6 @@ namespace Volo.Abp.EventBus.Local
     {
         Task PublishAsync<TEvent>(TEvent eventData, bool onUnitOfWorkComplete = true) where TEvent : class;
     }
-
-    /// <summary>Logs each event and hands it to every registered handler at once.</summary>
-    public class LocalEventBus : ILocalEventBus, ITransientDependency
-    {
-        private readonly IServiceProvider _serviceProvider;
-        private readonly ILogger<LocalEventBus> _logger;
-
-        public LocalEventBus(IServiceProvider serviceProvider, ILogger<LocalEventBus> logger)
-        {
-            _serviceProvider = serviceProvider;
-            _logger = logger;
-        }
-
-        public async Task PublishAsync<TEvent>(TEvent eventData, bool onUnitOfWorkComplete = true) where TEvent : class
-        {
-            _logger.LogInformation("Local event {Event}: {Data}", typeof(TEvent).Name, JsonConvert.SerializeObject(eventData));
-            foreach (var handler in _serviceProvider.GetServices<ILocalEventHandler<TEvent>>())
-            {
-                await handler.HandleEventAsync(eventData);
-            }
-        }
-    }
 }
 
 namespace Volo.Abp.EventBus.Distributed
@@ -313,26 +291,36 @@ namespace Volo.Abp.EventBus.Distributed
     {
         Task PublishAsync<TEvent>(TEvent eventData, bool onUnitOfWorkComplete = true) where TEvent : class;
     }
+}
 
-    /// <summary>In-process: logs each event and hands it to every registered handler.</summary>
-    public class DistributedEventBus : IDistributedEventBus, ITransientDependency
+namespace Volo.Abp.EventBus
+{
+    using Volo.Abp.EventBus.Distributed;
+    using Volo.Abp.EventBus.Local;
+
+    /// <summary>Both buses in one process: each event is logged and handed at once to every handler registered for it.</summary>
+    [ExposeServices(typeof(ILocalEventBus), typeof(IDistributedEventBus))]
+    public class InProcessEventBus : ILocalEventBus, IDistributedEventBus, ITransientDependency
     {
         private readonly IServiceProvider _serviceProvider;
-        private readonly ILogger<DistributedEventBus> _logger;
+        private readonly ILogger<InProcessEventBus> _logger;
 
-        public DistributedEventBus(IServiceProvider serviceProvider, ILogger<DistributedEventBus> logger)
+        public InProcessEventBus(IServiceProvider serviceProvider, ILogger<InProcessEventBus> logger)
         {
             _serviceProvider = serviceProvider;
             _logger = logger;
         }
 
-        public async Task PublishAsync<TEvent>(TEvent eventData, bool onUnitOfWorkComplete = true) where TEvent : class
+        Task ILocalEventBus.PublishAsync<TEvent>(TEvent eventData, bool onUnitOfWorkComplete) =>
+            PublishAsync(eventData, _serviceProvider.GetServices<ILocalEventHandler<TEvent>>().Select(h => (Func<Task>)(() => h.HandleEventAsync(eventData))));
+
+        Task IDistributedEventBus.PublishAsync<TEvent>(TEvent eventData, bool onUnitOfWorkComplete) =>
+            PublishAsync(eventData, _serviceProvider.GetServices<IDistributedEventHandler<TEvent>>().Select(h => (Func<Task>)(() => h.HandleEventAsync(eventData))));
+
+        private async Task PublishAsync(object eventData, IEnumerable<Func<Task>> handlers)
         {
-            _logger.LogInformation("Distributed event {Event}: {Data}", typeof(TEvent).Name, JsonConvert.SerializeObject(eventData));
-            foreach (var handler in _serviceProvider.GetServices<IDistributedEventHandler<TEvent>>())
-            {
-                await handler.HandleEventAsync(eventData);
-            }
+            _logger.LogInformation("Event {Event}: {Data}", eventData.GetType().Name, JsonConvert.SerializeObject(eventData));
+            foreach (var handle in handlers) await handle();
         }
     }
 }
