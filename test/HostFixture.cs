@@ -30,7 +30,11 @@ public class HostFixture : IAsyncLifetime
 
     public HostFixture() : this(new Dictionary<string, string?>()) { }
 
-    protected HostFixture(Dictionary<string, string?> settings) => _settings = settings;
+    private readonly Action<IServiceCollection>? _services;
+
+    /// <summary>With settings (e.g. workflow switches) and services added before the host is built (e.g. event handlers).</summary>
+    protected HostFixture(Dictionary<string, string?> settings, Action<IServiceCollection>? services = null) =>
+        (_settings, _services) = (settings, services);
 
     public async Task InitializeAsync()
     {
@@ -39,6 +43,7 @@ public class HostFixture : IAsyncLifetime
         {
             builder.WebHost.UseTestServer();
             builder.Configuration.AddInMemoryCollection(_settings);
+            _services?.Invoke(builder.Services);
         });
         await App.StartAsync();
         _client = App.GetTestClient();
@@ -70,6 +75,10 @@ public class HostFixture : IAsyncLifetime
         var text = await response.Content.ReadAsStringAsync();
         return (response.StatusCode, string.IsNullOrEmpty(text) ? null : JToken.Parse(text));
     }
+
+    /// <summary>Creates an order as the user and answers it as order/get returns it (with its processes).</summary>
+    public async Task<JToken> CreateOrderAsync(object input, string user = Admin) =>
+        (await OkAsync(user, "order", "get", new { id = (await OkAsync(user, "order", "create", new { input }))!["id"] }))!;
 
     /// <summary>Calls and asserts success, answering the JSON result.</summary>
     public async Task<JToken?> OkAsync(string? user, string service, string method, object? body = null)
