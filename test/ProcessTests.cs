@@ -51,16 +51,16 @@ public static class OrderProcessing
 
 public class ProcessTests(HostFixture host) : IClassFixture<HostFixture>
 {
-    private const string P = OrderProcessing.Service;
+    private const string Service = OrderProcessing.Service;
 
     private async Task<string> RefusedAsync(string user, string method, object body)
     {
-        var (status, result) = await host.CallAsync(user, P, method, body);
+        var (status, result) = await host.CallAsync(user, Service, method, body);
         Assert.Equal(HttpStatusCode.Forbidden, status);
         return (string?)result!["error"]!["code"] ?? (string)result["error"]!["message"]!;
     }
 
-    private async Task<JToken> RecordsAsync(object input) => (await host.OkAsync(Admin, P, "get-records", new { input }))!;
+    private async Task<JToken> RecordsAsync(object input) => (await host.OkAsync(Admin, Service, "get-records", new { input }))!;
 
     [Fact]
     public async Task Read_order_marks_the_hand_over_viewed_and_records_the_reading()
@@ -153,7 +153,7 @@ public class ProcessTests(HostFixture host) : IClassFixture<HostFixture>
     public async Task Reassign_order_gives_the_process_to_another_user_and_logs_it()
     {
         var order = await host.OrderAsync("Reassign pump", ZhangsanId);
-        await host.OkAsync(Admin, P, "reassign-order", OrderProcessing.Input(order, ZhangsanId, new { nextProcessor = LisiId }));
+        await host.OkAsync(Admin, Service, "reassign-order", OrderProcessing.Input(order, ZhangsanId, new { nextProcessor = LisiId }));
         order = await host.GetAsync(order);
 
         Assert.Equal([ZhangsanId, LisiId], order.Of(LisiId)["transforms"]!.Select(t => (Guid)t["nextProcessor"]!));
@@ -165,14 +165,14 @@ public class ProcessTests(HostFixture host) : IClassFixture<HostFixture>
     {
         var order = await host.OrderAsync("Pause pump", LisiId);
         await host.DoAsync(LisiId, "processing-order", order);
-        await host.OkAsync(Lisi, P, "pause", new { input = new { orderId = order["id"], orderProcessId = order.Of(LisiId)["id"], remark = "parts" } });
+        await host.OkAsync(Lisi, Service, "pause", new { input = new { orderId = order["id"], orderProcessId = order.Of(LisiId)["id"], remark = "parts" } });
 
         Assert.Equal(1, (int)(await host.GetAsync(order)).Of(LisiId)["processStatus"]!);
         Assert.Equal("【李四】发起了暂停申请。", (string)(await RecordsAsync(new { orderId = order["id"] }))["items"]![0]!["processInfo"]!);
     }
 
     /// <summary>Pauses the user's process as the pause-audit workflow's callback would, with no signed-in user.</summary>
-    private Task<JToken?> PauseOrderAsync(JToken order, Guid user) => host.OkAsync(null, P, "pause-order",
+    private Task<JToken?> PauseOrderAsync(JToken order, Guid user) => host.OkAsync(null, Service, "pause-order",
         new { workOrderId = order["id"], orderProcessId = order.Of(user)["id"], remark = "approved", userId = user });
 
     [Fact]
@@ -196,7 +196,7 @@ public class ProcessTests(HostFixture host) : IClassFixture<HostFixture>
     {
         var order = await host.OrderAsync("Restart pump", LisiId);
         await PauseOrderAsync(order, LisiId);
-        await host.OkAsync(Lisi, P, "restart", new { orderProcessId = order.Of(LisiId)["id"] });
+        await host.OkAsync(Lisi, Service, "restart", new { orderProcessId = order.Of(LisiId)["id"] });
         order = await host.GetAsync(order);
 
         Assert.Equal((1, (int)OrderStatus.Doing), ((int)order.Of(LisiId)["processStatus"]!, (int)order["status"]!));
@@ -209,9 +209,9 @@ public class ProcessTests(HostFixture host) : IClassFixture<HostFixture>
         await host.DbAsync(db => { db.Forms.Add(new Form(form, "Check list")); return Task.CompletedTask; });
         var order = await host.OrderAsync("Form pump", ZhangsanId);
         var processId = order.Of(ZhangsanId)["id"];
-        await host.OkAsync(Zhangsan, P, "bind-form", new { input = new { processId, formId = form, name = "Check list", necessary = true } });
+        await host.OkAsync(Zhangsan, Service, "bind-form", new { input = new { processId, formId = form, name = "Check list", necessary = true } });
         var bound = (await host.GetAsync(order)).Of(ZhangsanId)["extraForms"]!.Single();
-        await host.OkAsync(Zhangsan, P, "update-extra-form", new { input = new { processId, formInstanceId = bound["formInstanceId"], submitted = true } });
+        await host.OkAsync(Zhangsan, Service, "update-extra-form", new { input = new { processId, formInstanceId = bound["formInstanceId"], submitted = true } });
         var updated = (await host.GetAsync(order)).Of(ZhangsanId)["extraForms"]!.Single();
 
         Assert.Equal(("Check list", true, false), ((string)bound["name"]!, (bool)bound["necessary"]!, (bool)bound["completed"]!));
@@ -235,8 +235,8 @@ public class ProcessTests(HostFixture host) : IClassFixture<HostFixture>
         Assert.Equal("WorkOrder:YouAreNotProcessor", await RefusedAsync(Zhangsan, "pause", new { input = new { orderId = order["id"], orderProcessId = order.Of(LisiId)["id"] } }));
         Assert.Equal("WorkOrder:YouAreNotProcessor", await RefusedAsync(Zhangsan, "restart", new { orderProcessId = order.Of(ZhangsanId)["id"] }));
         Assert.Equal("WorkOrder:OrderProcessNotFound", await RefusedAsync(Zhangsan, "bind-form", new { input = new { processId = order.Of(LisiId)["id"], formId = Guid.NewGuid() } }));
-        Assert.Equal(HttpStatusCode.NotFound, (await host.CallAsync(Zhangsan, P, "bind-form", new { input = new { processId = order.Of(ZhangsanId)["id"], formId = Guid.NewGuid() } })).Status);
-        Assert.Equal(HttpStatusCode.NoContent, (await host.CallAsync(Admin, P, "fault-analysis-workflow-callback", new { input = new { businessId = Guid.NewGuid().ToString(), result = "Complete" } })).Status);
+        Assert.Equal(HttpStatusCode.NotFound, (await host.CallAsync(Zhangsan, Service, "bind-form", new { input = new { processId = order.Of(ZhangsanId)["id"], formId = Guid.NewGuid() } })).Status);
+        Assert.Equal(HttpStatusCode.NoContent, (await host.CallAsync(Admin, Service, "fault-analysis-workflow-callback", new { input = new { businessId = Guid.NewGuid().ToString(), result = "Complete" } })).Status);
     }
 
     [Fact]
