@@ -1,3 +1,4 @@
+// Stand-in for ABP's auto API controllers (Volo.Abp.AspNetCore.Mvc) and the authorization and unit-of-work interceptors behind them.
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Authorization;

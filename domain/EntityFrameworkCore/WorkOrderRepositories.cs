@@ -12,9 +12,10 @@ using Volo.Abp.Domain.Repositories.EntityFrameworkCore;
 namespace Jalrinix.WorkOrder.EntityFrameworkCore;
 
 /// <summary>Base of this module's repositories over <see cref="WorkOrderDbContext"/>.</summary>
-public abstract class WorkOrderRepository<TEntity>(WorkOrderDbContext dbContext)
-    : EfCoreRepository<WorkOrderDbContext, TEntity, Guid>(dbContext), ITransientDependency where TEntity : class, IEntity<Guid>
+public abstract class WorkOrderRepository<TEntity>
+    : EfCoreRepository<WorkOrderDbContext, TEntity, Guid>, ITransientDependency where TEntity : class, IEntity<Guid>
 {
+    protected WorkOrderRepository(WorkOrderDbContext dbContext) : base(dbContext) { }
     protected IQueryable<TEntity> Query => DbContext.Set<TEntity>();
 
     protected static IQueryable<T> Page<T>(IQueryable<T> query, int? skipCount, int? maxResultCount)
@@ -24,8 +25,9 @@ public abstract class WorkOrderRepository<TEntity>(WorkOrderDbContext dbContext)
     }
 }
 
-public class EfCoreOrderRepository(WorkOrderDbContext dbContext) : WorkOrderRepository<Order>(dbContext), IOrderRepository
+public class EfCoreOrderRepository : WorkOrderRepository<Order>, IOrderRepository
 {
+    public EfCoreOrderRepository(WorkOrderDbContext dbContext) : base(dbContext) { }
     private static readonly OrderStatus[] Finished = [OrderStatus.Completed, OrderStatus.Done, OrderStatus.Close, OrderStatus.closed];
 
     public override IQueryable<Order> IncludeDetails(IQueryable<Order> queryable) => queryable
@@ -84,8 +86,9 @@ public class EfCoreOrderRepository(WorkOrderDbContext dbContext) : WorkOrderRepo
     }
 }
 
-public class EfCoreOrderReadOnlyRepository(WorkOrderDbContext dbContext) : EfCoreOrderRepository(dbContext), IOrderReadOnlyRepository
+public class EfCoreOrderReadOnlyRepository : EfCoreOrderRepository, IOrderReadOnlyRepository
 {
+    public EfCoreOrderReadOnlyRepository(WorkOrderDbContext dbContext) : base(dbContext) { }
     public Task<long> GetCountAsync(DateTime begin, DateTime end) =>
         Query.LongCountAsync(x => x.CreationTime >= begin && x.CreationTime <= end);
 
@@ -94,14 +97,16 @@ public class EfCoreOrderReadOnlyRepository(WorkOrderDbContext dbContext) : EfCor
             .WhereIf(end != null, x => x.CreationTime <= end).WhereIf(deviceId != null, x => x.DeviceId == deviceId).LongCountAsync();
 }
 
-public class EfCoreOrderLogRepository(WorkOrderDbContext dbContext) : WorkOrderRepository<OrderLog>(dbContext), IOrderLogRepository
+public class EfCoreOrderLogRepository : WorkOrderRepository<OrderLog>, IOrderLogRepository
 {
+    public EfCoreOrderLogRepository(WorkOrderDbContext dbContext) : base(dbContext) { }
     public Task<List<OrderLog>> GetListAllAsync(Guid orderId) =>
         Query.Where(x => x.OrderId == orderId).OrderBy(x => x.CreationTime).ToListAsync();
 }
 
-public class EfCoreOrderProcessRepository(WorkOrderDbContext dbContext) : WorkOrderRepository<OrderProcess>(dbContext), IOrderProcessRepository
+public class EfCoreOrderProcessRepository : WorkOrderRepository<OrderProcess>, IOrderProcessRepository
 {
+    public EfCoreOrderProcessRepository(WorkOrderDbContext dbContext) : base(dbContext) { }
     public override IQueryable<OrderProcess> IncludeDetails(IQueryable<OrderProcess> queryable) => queryable.Include(x => x.ExtraForms);
 
     public Task<List<OrderProcess>> GetListAsync(Guid orderId) =>
@@ -114,9 +119,9 @@ public class EfCoreOrderProcessRepository(WorkOrderDbContext dbContext) : WorkOr
         IncludeDetails(Query).FirstOrDefaultAsync(x => x.OrderId == orderId && x.Id == processId);
 }
 
-public class EfCoreOrderProcessRecordRepository(WorkOrderDbContext dbContext)
-    : WorkOrderRepository<OrderProcessRecord>(dbContext), IOrderProcessRecordRepository
+public class EfCoreOrderProcessRecordRepository : WorkOrderRepository<OrderProcessRecord>, IOrderProcessRecordRepository
 {
+    public EfCoreOrderProcessRecordRepository(WorkOrderDbContext dbContext) : base(dbContext) { }
     public override IQueryable<OrderProcessRecord> IncludeDetails(IQueryable<OrderProcessRecord> queryable) =>
         queryable.Include(x => x.Tags).Include(x => x.DutyWithUsers);
 
@@ -142,9 +147,9 @@ public class EfCoreOrderProcessRecordRepository(WorkOrderDbContext dbContext)
     }
 }
 
-public class EfCoreOrderTransformationRepository(WorkOrderDbContext dbContext)
-    : WorkOrderRepository<OrderTransformation>(dbContext), IOrderTransformationRepository
+public class EfCoreOrderTransformationRepository : WorkOrderRepository<OrderTransformation>, IOrderTransformationRepository
 {
+    public EfCoreOrderTransformationRepository(WorkOrderDbContext dbContext) : base(dbContext) { }
     public Task<List<OrderTransformation>> GetListbyOrderAsync(Guid orderId) =>
         Query.Where(x => x.OrderId == orderId).OrderBy(x => x.CreationTime).ToListAsync();
 
@@ -152,23 +157,28 @@ public class EfCoreOrderTransformationRepository(WorkOrderDbContext dbContext)
         Query.Where(x => x.ProcessId == processId).OrderByDescending(x => x.CreationTime).FirstOrDefaultAsync();
 }
 
-public class EfCoreOrderPauseRecordRepository(WorkOrderDbContext dbContext)
-    : WorkOrderRepository<OrderPauseRecord>(dbContext), IOrderPauseRecordRepository
+public class EfCoreOrderPauseRecordRepository : WorkOrderRepository<OrderPauseRecord>, IOrderPauseRecordRepository
 {
+    public EfCoreOrderPauseRecordRepository(WorkOrderDbContext dbContext) : base(dbContext) { }
     public Task<OrderPauseRecord> GetLastPauseRecordAsync(Guid orderId, Guid processId) =>
         Query.Where(x => x.OrderId == orderId && x.OrderProcessId == processId)
             .OrderByDescending(x => x.StartTime).FirstOrDefaultAsync();
 }
 
-public class EfCoreReturnVisitRepository(WorkOrderDbContext dbContext) : WorkOrderRepository<ReturnVisit>(dbContext), IReturnVisitRepository;
-
-public class EfCoreCategoryRepository(WorkOrderDbContext dbContext) : WorkOrderRepository<Category>(dbContext), ICategoryRepository
+public class EfCoreReturnVisitRepository : WorkOrderRepository<ReturnVisit>, IReturnVisitRepository
 {
+    public EfCoreReturnVisitRepository(WorkOrderDbContext dbContext) : base(dbContext) { }
+}
+
+public class EfCoreCategoryRepository : WorkOrderRepository<Category>, ICategoryRepository
+{
+    public EfCoreCategoryRepository(WorkOrderDbContext dbContext) : base(dbContext) { }
     public override IQueryable<Category> IncludeDetails(IQueryable<Category> queryable) => queryable.Include(x => x.Forms);
 }
 
-public class EfCoreCategoryReadOnlyRepository(WorkOrderDbContext dbContext) : EfCoreCategoryRepository(dbContext), ICategoryReadOnlyRepository
+public class EfCoreCategoryReadOnlyRepository : EfCoreCategoryRepository, ICategoryReadOnlyRepository
 {
+    public EfCoreCategoryReadOnlyRepository(WorkOrderDbContext dbContext) : base(dbContext) { }
     public Task<long> GetCountAsync(string filter) => Filter(filter).LongCountAsync();
 
     public Task<List<Category>> GetListAsync(string filter, string sorting, int skipCount, int maxResultCount)

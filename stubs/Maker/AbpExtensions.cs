@@ -83,11 +83,13 @@ namespace Jalrinix.AbpExtensions.Users.Mapping
     }
 
     /// <summary>Maps user ids to the users of the sign-in directory; unknown ids give null / are left out.</summary>
-    public class UserMapper(IdentityDirectory directory) : IUserMapper, ITransientDependency
+    public class UserMapper : IUserMapper, ITransientDependency
     {
-        public Task<MappedUser?> MapByIdAsync(Guid id) => Task.FromResult(Map(directory.FindUser(id)));
+        private readonly IdentityDirectory _directory;
+        public UserMapper(IdentityDirectory directory) => _directory = directory;
+        public Task<MappedUser?> MapByIdAsync(Guid id) => Task.FromResult(Map(_directory.FindUser(id)));
         public Task<List<MappedUser>> MapByIdsAsync(Guid[] ids) =>
-            Task.FromResult(ids.Distinct().Select(id => Map(directory.FindUser(id))).Where(u => u != null).ToList());
+            Task.FromResult(ids.Distinct().Select(id => Map(_directory.FindUser(id))).Where(u => u != null).ToList());
         private static MappedUser? Map(DirectoryUser? u) =>
             u == null ? null : new MappedUser { Id = u.Id, UserName = u.UserName, Name = u.Name };
     }

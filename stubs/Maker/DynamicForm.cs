@@ -75,10 +75,12 @@ namespace Jalrinix.DynamicForm.Tags
         Task<Tag> GetAsync(Guid id);
     }
 
-    public class TagManager(IRepository<Tag, Guid> repository) : ITagManager, ITransientDependency
+    public class TagManager : ITagManager, ITransientDependency
     {
+        private readonly IRepository<Tag, Guid> _repository;
+        public TagManager(IRepository<Tag, Guid> repository) => _repository = repository;
         /// <summary>The tag row; a missing one throws EntityNotFoundException.</summary>
-        public Task<Tag> GetAsync(Guid id) => repository.GetAsync(id);
+        public Task<Tag> GetAsync(Guid id) => _repository.GetAsync(id);
     }
 }
 
@@ -108,17 +110,25 @@ namespace Jalrinix.DynamicForm.FormInstances
         public ConcurrentDictionary<Guid, List<FormDatas.CreateFormDataDetailDto>> Datas { get; } = new();
     }
 
-    public class FormInstanceAppService(IRepository<Form, Guid> forms, DynamicFormStore store, ILogger<FormInstanceAppService> logger)
-        : IFormInstanceAppService, ITransientDependency
+    public class FormInstanceAppService : IFormInstanceAppService, ITransientDependency
     {
+        private readonly IRepository<Form, Guid> _forms;
+        private readonly DynamicFormStore _store;
+        private readonly ILogger<FormInstanceAppService> _logger;
+        public FormInstanceAppService(IRepository<Form, Guid> forms, DynamicFormStore store, ILogger<FormInstanceAppService> logger)
+        {
+            _forms = forms;
+            _store = store;
+            _logger = logger;
+        }
 
         /// <summary>A new instance of an existing form (else EntityNotFoundException) for one business object.</summary>
         public async Task<FormInstanceDto> CreateAsync(CreateFormInstanceDto input)
         {
-            var form = await forms.GetAsync(input.FormId, false);
+            var form = await _forms.GetAsync(input.FormId, false);
             var instance = new FormInstanceDto { Id = Guid.NewGuid(), FormId = form.Id, BusinessId = input.BusinessId, BusinessType = input.BusinessType };
-            store.Instances[instance.Id] = instance;
-            logger.LogInformation("Form instance {Id} of form {FormId} for {BusinessType} {BusinessId}",
+            _store.Instances[instance.Id] = instance;
+            _logger.LogInformation("Form instance {Id} of form {FormId} for {BusinessType} {BusinessId}",
                 instance.Id, form.Id, input.BusinessType, input.BusinessId);
             return instance;
         }
@@ -148,9 +158,15 @@ namespace Jalrinix.DynamicForm.FormDatas
     }
 
     /// <summary>Keeps the data of each form instance by field name.</summary>
-    public class FormDataAppService(DynamicFormStore store, ILogger<FormDataAppService> logger)
-        : IFormDataAppService, ITransientDependency
+    public class FormDataAppService : IFormDataAppService, ITransientDependency
     {
+        private readonly DynamicFormStore _store;
+        private readonly ILogger<FormDataAppService> _logger;
+        public FormDataAppService(DynamicFormStore store, ILogger<FormDataAppService> logger)
+        {
+            _store = store;
+            _logger = logger;
+        }
 
         /// <summary>Replaces the instance's data with the given fields.</summary>
         public Task CreateAsync(CreateFormDataDto input) => Save(input, replace: true);
@@ -160,7 +176,7 @@ namespace Jalrinix.DynamicForm.FormDatas
 
         private Task Save(CreateFormDataDto input, bool replace)
         {
-            var datas = store.Datas.GetOrAdd(input.InstanceId, _ => new());
+            var datas = _store.Datas.GetOrAdd(input.InstanceId, _ => new());
             lock (datas)
             {
                 if (replace) datas.Clear();
@@ -169,7 +185,7 @@ namespace Jalrinix.DynamicForm.FormDatas
                     datas.RemoveAll(x => x.Name == d.Name);
                     datas.Add(d);
                 }
-                logger.LogInformation("Form instance {Id}: {Count} fields saved by {User}", input.InstanceId, datas.Count, input.UserName);
+                _logger.LogInformation("Form instance {Id}: {Count} fields saved by {User}", input.InstanceId, datas.Count, input.UserName);
             }
             return Task.CompletedTask;
         }

@@ -42,28 +42,34 @@ namespace Jalrizo.Shared.Identity
     }
 
     /// <summary>Users (Identity:Users) and organization units (Identity:OrganizationUnits) of the configuration.</summary>
-    public class IdentityDirectory(IConfiguration configuration) : ISingletonDependency
+    public class IdentityDirectory : ISingletonDependency
     {
-        public IReadOnlyList<DirectoryUser> Users { get; } = configuration.GetSection("Identity:Users").Get<List<DirectoryUser>>() ?? new();
-        public IReadOnlyList<HdOrganizationUnitWithDetailsDto> OrganizationUnits { get; } =
-            configuration.GetSection("Identity:OrganizationUnits").Get<List<HdOrganizationUnitWithDetailsDto>>() ?? new();
+        public IReadOnlyList<DirectoryUser> Users { get; }
+        public IReadOnlyList<HdOrganizationUnitWithDetailsDto> OrganizationUnits { get; }
+        public IdentityDirectory(IConfiguration configuration)
+        {
+            Users = configuration.GetSection("Identity:Users").Get<List<DirectoryUser>>() ?? new();
+            OrganizationUnits = configuration.GetSection("Identity:OrganizationUnits").Get<List<HdOrganizationUnitWithDetailsDto>>() ?? new();
+        }
         public DirectoryUser? FindUser(Guid id) => Users.FirstOrDefault(u => u.Id == id);
         public DirectoryUser? FindUser(string userName) =>
             Users.FirstOrDefault(u => string.Equals(u.UserName, userName, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>"Authorization: Bearer &lt;user name&gt;" signs in that directory user; an unknown name fails.</summary>
-    public class JalrizoBearerHandler(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger,
-        UrlEncoder encoder, IdentityDirectory directory) : AuthenticationHandler<AuthenticationSchemeOptions>(options, logger, encoder)
+    public class JalrizoBearerHandler : AuthenticationHandler<AuthenticationSchemeOptions>
     {
         public const string SchemeName = "Bearer";
+        private readonly IdentityDirectory _directory;
+        public JalrizoBearerHandler(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger,
+            UrlEncoder encoder, IdentityDirectory directory) : base(options, logger, encoder) => _directory = directory;
 
         protected override Task<AuthenticateResult> HandleAuthenticateAsync()
         {
             string header = Request.Headers.Authorization;
             if (header == null || !header.StartsWith(SchemeName + " ", StringComparison.OrdinalIgnoreCase))
                 return Task.FromResult(AuthenticateResult.NoResult());
-            var user = directory.FindUser(header[(SchemeName.Length + 1)..].Trim());
+            var user = _directory.FindUser(header[(SchemeName.Length + 1)..].Trim());
             if (user == null) return Task.FromResult(AuthenticateResult.Fail("Unknown user"));
             var identity = new ClaimsIdentity(new[]
             {
@@ -76,14 +82,20 @@ namespace Jalrizo.Shared.Identity
     }
 
     /// <summary>Grants exactly the permissions that the signed-in user's directory entry lists.</summary>
-    public class JalrizoPermissionChecker(IdentityDirectory directory, IHttpContextAccessor httpContextAccessor)
-        : IPermissionChecker, ITransientDependency
+    public class JalrizoPermissionChecker : IPermissionChecker, ITransientDependency
     {
-        public Task<bool> IsGrantedAsync(string name) => IsGrantedAsync(httpContextAccessor.HttpContext?.User, name);
+        private readonly IdentityDirectory _directory;
+        private readonly IHttpContextAccessor _httpContextAccessor;
+        public JalrizoPermissionChecker(IdentityDirectory directory, IHttpContextAccessor httpContextAccessor)
+        {
+            _directory = directory;
+            _httpContextAccessor = httpContextAccessor;
+        }
+        public Task<bool> IsGrantedAsync(string name) => IsGrantedAsync(_httpContextAccessor.HttpContext?.User, name);
         public Task<bool> IsGrantedAsync(ClaimsPrincipal? principal, string name)
         {
             var id = principal?.FindUserId();
-            return Task.FromResult(id != null && directory.FindUser(id.Value)?.Permissions.Contains(name) == true);
+            return Task.FromResult(id != null && _directory.FindUser(id.Value)?.Permissions.Contains(name) == true);
         }
     }
 }
@@ -103,14 +115,16 @@ namespace DataPipeline.Application.Contracts.Users
         Task<UserData?> FindByIdAsync(Guid id);
     }
 
-    public class HdUserAppService(IdentityDirectory directory) : IHdUserAppService, ITransientDependency
+    public class HdUserAppService : IHdUserAppService, ITransientDependency
     {
+        private readonly IdentityDirectory _directory;
+        public HdUserAppService(IdentityDirectory directory) => _directory = directory;
         /// <summary>The user's units in the order the directory lists them; unknown user → empty.</summary>
         public Task<List<HdOrganizationUnitWithDetailsDto>> GetOrganizationUnitsAsync(Guid userId) =>
-            Task.FromResult((directory.FindUser(userId)?.OrganizationUnitIds ?? new())
-                .Select(id => directory.OrganizationUnits.FirstOrDefault(o => o.Id == id)).Where(o => o != null).ToList());
+            Task.FromResult((_directory.FindUser(userId)?.OrganizationUnitIds ?? new())
+                .Select(id => _directory.OrganizationUnits.FirstOrDefault(o => o.Id == id)).Where(o => o != null).ToList());
 
-        public Task<UserData?> FindByIdAsync(Guid id) => Task.FromResult(directory.FindUser(id) is { } u
+        public Task<UserData?> FindByIdAsync(Guid id) => Task.FromResult(_directory.FindUser(id) is { } u
             ? new UserData(u.Id, u.UserName, u.Name, null) : null);
     }
 }
@@ -138,19 +152,21 @@ namespace DataPipeline.Application.Contracts.OrgaizationUnits
         Task<PagedResultDto<HdIdentityUserDto>> GetMembersAsync(Guid id, HdGetIdentityUsersInput input);
     }
 
-    public class HdOrganizationUnitLookupAppService(IdentityDirectory directory) : IHdOrganizationUnitLookupAppService, ITransientDependency
+    public class HdOrganizationUnitLookupAppService : IHdOrganizationUnitLookupAppService, ITransientDependency
     {
+        private readonly IdentityDirectory _directory;
+        public HdOrganizationUnitLookupAppService(IdentityDirectory directory) => _directory = directory;
         /// <summary>All units, kept for ten minutes in the cache the caller hands in.</summary>
         public async Task<ListResultDto<HdOrganizationUnitWithDetailsDto>> GetListAsync(
             IDistributedCache<OrganizationUnitWithDetailsDtoCollectionCacheItem> cache) =>
             new((await cache.GetOrAddAsync("AllOrganizationUnits",
-                () => Task.FromResult(new OrganizationUnitWithDetailsDtoCollectionCacheItem { Items = directory.OrganizationUnits.ToList() }),
+                () => Task.FromResult(new OrganizationUnitWithDetailsDtoCollectionCacheItem { Items = _directory.OrganizationUnits.ToList() }),
                 () => new DistributedCacheEntryOptions { AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(10) })).Items);
 
         /// <summary>Direct members of the unit, paged by SkipCount/MaxResultCount.</summary>
         public Task<PagedResultDto<HdIdentityUserDto>> GetMembersAsync(Guid id, HdGetIdentityUsersInput input)
         {
-            var members = directory.Users.Where(u => u.OrganizationUnitIds.Contains(id)).ToList();
+            var members = _directory.Users.Where(u => u.OrganizationUnitIds.Contains(id)).ToList();
             return Task.FromResult(new PagedResultDto<HdIdentityUserDto>(members.Count, members.Skip(input.SkipCount)
                 .Take(input.MaxResultCount).Select(u => new HdIdentityUserDto { Id = u.Id, UserName = u.UserName, Name = u.Name }).ToList()));
         }

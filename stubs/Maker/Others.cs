@@ -31,10 +31,11 @@ namespace Jalrinix.PositionManagement.Positions
 {
     public record PositionBusinessData(string Key, string Name, string Description);
 
-    public class PositionBusinessGroup(string name)
+    public class PositionBusinessGroup
     {
-        public string Name { get; } = name;
+        public string Name { get; }
         public List<PositionBusinessData> Data { get; } = new();
+        public PositionBusinessGroup(string name) => Name = name;
     }
 
     public class PositionBusinessContext
@@ -53,12 +54,14 @@ namespace Jalrinix.PositionManagement.Positions
     }
 
     /// <summary>Collects the groups of every position-business provider.</summary>
-    public class PositionBusinessManager(IEnumerable<IPositionBusinessProvider> providers) : IPositionBusinessManager, ITransientDependency
+    public class PositionBusinessManager : IPositionBusinessManager, ITransientDependency
     {
+        private readonly IEnumerable<IPositionBusinessProvider> _providers;
+        public PositionBusinessManager(IEnumerable<IPositionBusinessProvider> providers) => _providers = providers;
         public async Task<List<PositionBusinessGroup>> GetGroupsAsync()
         {
             var context = new PositionBusinessContext();
-            foreach (var provider in providers.GroupBy(p => p.GetType()).Select(g => g.First()))
+            foreach (var provider in _providers.GroupBy(p => p.GetType()).Select(g => g.First()))
                 await provider.CreateAsync(context);
             return context.Groups;
         }
@@ -89,15 +92,17 @@ namespace Jalrinix.WebChat.Chat
     }
 
     /// <summary>Chat channels and their members.</summary>
-    public class ChatChannelAppService(ILogger<ChatChannelAppService> logger) : IChatChannelAppService, ISingletonDependency
+    public class ChatChannelAppService : IChatChannelAppService, ISingletonDependency
     {
         private readonly ConcurrentDictionary<Guid, ChatChannel> _channels = new();
+        private readonly ILogger<ChatChannelAppService> _logger;
+        public ChatChannelAppService(ILogger<ChatChannelAppService> logger) => _logger = logger;
 
         public Task<Guid> CreateAsync(string name)
         {
             var channel = new ChatChannel { Id = Guid.NewGuid(), Name = name };
             _channels[channel.Id] = channel;
-            logger.LogInformation("Chat channel {Id} '{Name}' created", channel.Id, name);
+            _logger.LogInformation("Chat channel {Id} '{Name}' created", channel.Id, name);
             return Task.FromResult(channel.Id);
         }
 
@@ -106,7 +111,7 @@ namespace Jalrinix.WebChat.Chat
         {
             var channel = _channels.GetOrAdd(channelId, id => new ChatChannel { Id = id });
             lock (channel.Members) channel.Members.UnionWith(input.UserIds);
-            logger.LogInformation("Chat channel {Id}: {Users} joined", channelId, string.Join(",", input.UserIds));
+            _logger.LogInformation("Chat channel {Id}: {Users} joined", channelId, string.Join(",", input.UserIds));
             return Task.CompletedTask;
         }
     }
@@ -132,13 +137,15 @@ namespace Jalrinix.Todo.Items
     }
 
     /// <summary>Marks to-do items completed, keeping the order code and remark of each.</summary>
-    public class TodoItemAppService(ILogger<TodoItemAppService> logger) : ITodoItemAppService, ISingletonDependency
+    public class TodoItemAppService : ITodoItemAppService, ISingletonDependency
     {
         private readonly ConcurrentDictionary<Guid, CompleteTodoDto> _completed = new();
+        private readonly ILogger<TodoItemAppService> _logger;
+        public TodoItemAppService(ILogger<TodoItemAppService> logger) => _logger = logger;
         public Task CompleteItemAsync(CompleteTodoDto input)
         {
             _completed[input.Id] = input;
-            logger.LogInformation("To-do {Id} completed for order {Code}: {Remark}", input.Id, input.OrderCode, input.Remark);
+            _logger.LogInformation("To-do {Id} completed for order {Code}: {Remark}", input.Id, input.OrderCode, input.Remark);
             return Task.CompletedTask;
         }
     }
@@ -163,14 +170,16 @@ namespace Jalrinix.KnowledgeManagement.Admin.Articles
     }
 
     /// <summary>Records which entity references which articles (one reference per article and entity).</summary>
-    public class ArticleManagementAppService(ILogger<ArticleManagementAppService> logger) : IArticleManagementAppService, ISingletonDependency
+    public class ArticleManagementAppService : IArticleManagementAppService, ISingletonDependency
     {
         private readonly ConcurrentDictionary<(Guid, string, string), string> _references = new();
+        private readonly ILogger<ArticleManagementAppService> _logger;
+        public ArticleManagementAppService(ILogger<ArticleManagementAppService> logger) => _logger = logger;
         public Task ReferenceAsync(ArticleReferenceCreateDto input)
         {
             foreach (var articleId in input.ArticleIds.Distinct())
                 _references[(articleId, input.EntityTypeName, input.EntityId)] = input.EntityName;
-            logger.LogInformation("{Type} {Id} references articles {Ids}", input.EntityTypeName, input.EntityId, string.Join(",", input.ArticleIds));
+            _logger.LogInformation("{Type} {Id} references articles {Ids}", input.EntityTypeName, input.EntityId, string.Join(",", input.ArticleIds));
             return Task.CompletedTask;
         }
     }

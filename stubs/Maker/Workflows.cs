@@ -32,9 +32,11 @@ namespace Jalrinix.AbpFlowable.ProcessInstances
     }
 
     /// <summary>Starts process instances: records each one and returns its new id.</summary>
-    public class ProcessInstanceAppService(ILogger<ProcessInstanceAppService> logger) : IProcessInstanceAppService, ISingletonDependency
+    public class ProcessInstanceAppService : IProcessInstanceAppService, ISingletonDependency
     {
         private readonly ConcurrentDictionary<string, ProcessInstance> _instances = new();
+        private readonly ILogger<ProcessInstanceAppService> _logger;
+        public ProcessInstanceAppService(ILogger<ProcessInstanceAppService> logger) => _logger = logger;
 
         public Task<string> StartAsync(string processDefinitionKey, string businessKey, IDictionary<string, object> variables = null)
         {
@@ -42,7 +44,7 @@ namespace Jalrinix.AbpFlowable.ProcessInstances
             var instance = new ProcessInstance(Guid.NewGuid().ToString("N"), processDefinitionKey, businessKey,
                 new(variables ?? new Dictionary<string, object>()), DateTime.Now);
             _instances[instance.Id] = instance;
-            logger.LogInformation("Process instance {Id} of {Key} started for {BusinessKey}", instance.Id, processDefinitionKey, businessKey);
+            _logger.LogInformation("Process instance {Id} of {Key} started for {BusinessKey}", instance.Id, processDefinitionKey, businessKey);
             return Task.FromResult(instance.Id);
         }
     }
@@ -93,23 +95,29 @@ namespace Jalrinix.Basals.Workflows
         Task<bool> IsEnabledAsync(string businessKey);
     }
 
-    public class WorkflowDefinitionManager(IEnumerable<IWorkflowDefinitionProvider> providers, IConfiguration configuration)
-        : IWorkflowDefinitionManager, ITransientDependency
+    public class WorkflowDefinitionManager : IWorkflowDefinitionManager, ITransientDependency
     {
+        private readonly IEnumerable<IWorkflowDefinitionProvider> _providers;
+        private readonly IConfiguration _configuration;
+        public WorkflowDefinitionManager(IEnumerable<IWorkflowDefinitionProvider> providers, IConfiguration configuration)
+        {
+            _providers = providers;
+            _configuration = configuration;
+        }
 
         /// <summary>Setting Workflows:&lt;key&gt; (bool) if present, else the definition's IsEnabled found at any depth; unknown key → false.</summary>
         public Task<bool> IsEnabledAsync(string businessKey)
         {
             var definition = Find(businessKey);
             if (definition == null) return Task.FromResult(false);
-            return Task.FromResult(bool.TryParse(configuration[$"Workflows:{businessKey}"], out var configured)
+            return Task.FromResult(bool.TryParse(_configuration[$"Workflows:{businessKey}"], out var configured)
                 ? configured : definition.IsEnabled);
         }
 
         private WorkflowDefinition? Find(string businessKey)
         {
             var context = new WorkflowDefinitionContext();
-            foreach (var provider in providers) provider.Define(context);
+            foreach (var provider in _providers) provider.Define(context);
             var pending = new Stack<WorkflowDefinition>(context.Groups.SelectMany(g => g.Definitions));
             while (pending.Count > 0)
             {
