@@ -69,7 +69,6 @@ public class Order : FullAuditedAggregateRoot<Guid>, IMultiTenant
     }
 
     public void SetCode(string code) => Code = code;
-    public void SetTitle(string title) => Title = title;
     public void SetChatChannelId(Guid channelId) => ChatChannelId = channelId;
     public void SetCategoryId(Guid categoryId) => CategoryId = categoryId;
     public void SetDescription(string description) => Description = description;

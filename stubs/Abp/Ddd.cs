@@ -102,11 +102,7 @@ namespace Volo.Abp.Domain.Entities.Auditing
 
     public abstract class FullAuditedAggregateRoot<TKey> : CreationAuditedAggregateRoot<TKey>, ISoftDelete
     {
-        public virtual DateTime? LastModificationTime { get; set; }
-        public virtual Guid? LastModifierId { get; set; }
         public virtual bool IsDeleted { get; set; }
-        public virtual Guid? DeleterId { get; set; }
-        public virtual DateTime? DeletionTime { get; set; }
         protected FullAuditedAggregateRoot() { }
         protected FullAuditedAggregateRoot(TKey id) : base(id) { }
     }
