@@ -206,18 +206,11 @@ public class OrderExtraFormDto
     public bool Necessary { get; set; }
 }
 public class OrderKnowledgeAttachmentDto { public Guid ArticleId { get; set; } public string ArticleTitle { get; set; } }
-public class OrderSparePartDto : EntityDto<Guid>
+/// <summary>A spare part as added to a process record, with its id and that record.</summary>
+public class OrderSparePartDto : AddOrderSparePartDto
 {
-    public Guid SparePartId { get; set; }
-    public string Name { get; set; }
-    public string Code { get; set; }
-    public int Count { get; set; }
-    public string Specification { get; set; }
-    public string Unit { get; set; }
+    public Guid Id { get; set; }
     public Guid? OrderProcessRecordId { get; set; }
-    public Guid? EntityId { get; set; }
-    public string EntityTypeName { get; set; }
-    public string EntityName { get; set; }
 }
 public class ReturnVisitDto : EntityDto<Guid>
 {
