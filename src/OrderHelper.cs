@@ -19,8 +19,10 @@ namespace Jalrinix.WorkOrder
         private readonly IChatChannelAppService _chatChannelAppService;
         
 
-        public OrderHelper(IOrderRepository orderRepository, IChatChannelAppService chatChannelAppService,IClock clock)
+        public OrderHelper(IOrderRepository orderRepository, IChatChannelAppService chatChannelAppService,IClock clock,
+            Jalrinix.AbpExtensions.Users.Mapping.IUserMapper userMapper)
         {
+            UserMapper = userMapper;
             _orderRepository = orderRepository;
             _chatChannelAppService = chatChannelAppService;
             Clock = clock;

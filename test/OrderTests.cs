@@ -4,6 +4,7 @@ using Jalrinix.DynamicForm.Tags;
 using Jalrinix.WorkOrder.AssetAndDevices;
 using Jalrinix.WorkOrder.Categories;
 using Jalrinix.WorkOrder.Orders;
+using Jalrinix.WorkOrder.Processing;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Volo.Abp.EventBus;
@@ -60,12 +61,13 @@ public class OrderTests(OrderFixture host) : OrderTestBase(host), IClassFixture<
         {
             input = new { title = "2号泵漏水", dutyUsers = new[] { new { userId = ZhangsanId }, new { userId = LisiId } } }
         });
+        await _host.DbAsync(db => { db.OrderProcesses.Add(new OrderProcess(Guid.NewGuid(), (Guid)created!["id"]!, AdminId, null, null)); return Task.CompletedTask; });
         var order = await _host.OkAsync(Admin, "order", "get", new { id = created!["id"] });
 
         Assert.StartsWith("WO", (string)order!["code"]!);
         Assert.Equal("2号泵漏水", (string)order["title"]!);
         Assert.Equal(2, order["dutyUsers"]!.Count());
-        Assert.Equal(2, order["processes"]!.Count());
+        Assert.Equal((3, 0), (order["processes"]!.Count(), order.Of(AdminId)["transforms"]!.Count()));
         Assert.NotEmpty(order["orderLogs"]!);
     }
 
@@ -100,8 +102,11 @@ public class OrderTests(OrderFixture host) : OrderTestBase(host), IClassFixture<
         var numbered = await _host.CreateOrderAsync(new { description = "无标题", dutyUsers = ToZhangsan });
         var department = await _host.CreateOrderAsync(new { title = "部门单", dutyOrganizationUnitId = RepairUnitId });
         var (title, code) = ((string)numbered["title"]!, (string)numbered["code"]!);
+        using var scope = _host.App.Services.CreateScope();
+        var byCreator = await scope.ServiceProvider.GetRequiredService<OrderHelper>().GenerateDefaultTitle(ZhangsanId, "维修");
 
         Assert.Equal((17, code[2..10], int.Parse(code[10..])), (title.Length, title[..8], int.Parse(title[12..])));
+        Assert.EndsWith("】张三(zhangsan)发起维修类型的工单", byCreator);
         Assert.Equal((OrderStatus.Wait, 0, ZhangsanId, RepairUnitId), (department["status"]!.ToObject<OrderStatus>(),
             department["dutyUsers"]!.Count(), (Guid)department["copyToUsers"]![0]!["id"]!, (Guid)department["copyToUsers"]![0]!["organizationUnitId"]!));
     }
@@ -150,10 +155,15 @@ public class OrderTests(OrderFixture host) : OrderTestBase(host), IClassFixture<
         var id = await IdOf(new { title = "待改", dutyUsers = ToZhangsan, planStartTime = "2026-03-01T08:00:00", tags = new[] { "旧" } });
         var order = (await Ok("update", new { id, input = new { description = "新描述", timeLimit = 4, tags = new[] { "新" }, copyToUsers = ToLisi, categoryId = category } }))!;
         var unknown = await _host.CallAsync(Admin, "order", "update", new { id = Guid.NewGuid(), input = new { description = "x" } });
+        var anothers = await _host.CallAsync(Admin, "order", "update", new { id = await IdOf(new { title = "别人的", dutyUsers = ToLisi }, Zhangsan), input = new { description = "x" } });
+        var withoutChannel = await IdOf(new { title = "无群聊", dutyUsers = ToZhangsan });
+        await _host.DbAsync(async db => db.Entry((await db.Orders.FindAsync(Guid.Parse(withoutChannel)))!).Property(x => x.ChatChannelId).CurrentValue = null);
+        var copied = (await Ok("update", new { id = withoutChannel, input = new { copyToUsers = ToLisi } }))!;
 
         Assert.Equal(("新描述", new DateTime(2026, 3, 1, 12, 0, 0), "新", LisiId, category, "WorkOrder:OrderNotFound"),
             ((string)order["description"]!, (DateTime)order["planEndTime"]!, (string)order["tags"]!.Single()!, (Guid)order["copyToUsers"]![0]!["id"]!,
                 (Guid)order["categoryId"]!, (string)unknown.Body!["error"]!["code"]!));
+        Assert.Equal((HttpStatusCode.Forbidden, LisiId), (anothers.Status, (Guid)copied["copyToUsers"]![0]!["id"]!));
     }
 
     [Fact]
@@ -203,7 +213,8 @@ public class OrderTests(OrderFixture host) : OrderTestBase(host), IClassFixture<
     {
         var (key, category) = (Guid.NewGuid().ToString("N")[..8], Guid.NewGuid());
         await Rows(new Category(category, "列表类目"));
-        await IdOf(new { title = key + "甲", dutyUsers = ToLisi, categoryId = category });
+        var first = await _host.CreateOrderAsync(new { title = key + "甲", dutyUsers = ToLisi, categoryId = category });
+        await Ok("processing-order", new { input = new { orderId = first["id"], processId = first["processes"]![0]!["id"] } }, Lisi, "order-process");
         await IdOf(new { title = key + "乙", isSupplement = true, supplementRecords = new[] { new { dutyUserId = LisiId, text = "补" } } });
         await IdOf(new { title = key + "丙", dutyUsers = ToLisi, planStartTime = "2020-01-01T08:00:00", planEndTime = "2020-01-02T08:00:00" });
         await IdOf(new { title = key + "丁", dutyUsers = ToLisi }, Zhangsan);
@@ -213,7 +224,7 @@ public class OrderTests(OrderFixture host) : OrderTestBase(host), IClassFixture<
             return $"{page["totalCount"]}:" + string.Concat(Each<string>(page["items"], "title")).Replace(key, "");
         }
 
-        Assert.Equal(["3:丙乙甲", "1:甲", "1:乙", "1:丙", "3:甲乙", "0:", "1:丁", "3:丁丙甲", "2:丁甲"],
+        Assert.Equal(["3:丙乙甲", "1:甲", "1:乙", "1:丙", "3:甲乙", "0:", "1:丁", "3:丁丙甲", "1:甲"],
         [
             await List("get-list-by-creator", new { filter = key }), await List("get-list-by-creator", new { filter = key, categoryId = category }),
             await List("get-list-by-creator", new { filter = key, isSupplement = true }), await List("get-list-by-creator", new { filter = key, isDeferred = true }),
@@ -268,7 +279,7 @@ public class OrderTests(OrderFixture host) : OrderTestBase(host), IClassFixture<
 public class OrderWorkflowTests(BackFillWorkflowFixture host) : OrderTestBase(host), IClassFixture<BackFillWorkflowFixture>
 {
     [Fact]
-    public async Task Back_filled_order_starts_fault_analysis_only_for_a_crucial_device_and_the_completion_audit_and_stays_started()
+    public async Task Back_filled_order_starts_fault_analysis_for_a_crucial_device_else_the_completion_audit_and_stays_started()
     {
         var (crucial, plain) = (Guid.NewGuid(), Guid.NewGuid());
         await Rows(new Device(crucial, null, crucial, "C-1", "关键泵", "泵房", true), new Device(plain, null, plain, "N-1", "普通泵", "泵房", false));
@@ -279,7 +290,7 @@ public class OrderWorkflowTests(BackFillWorkflowFixture host) : OrderTestBase(ho
             return $"{order["status"]!.ToObject<OrderStatus>()}:" + string.Join(",", Each<OrderLogTypes>(order["orderLogs"], "type"));
         }
 
-        Assert.Equal(["Start:Create,Dispatch,StratFaultAnalysisWorkflow,StartWorkOrderCompleteAuditWorkflow", "Start:Create,Dispatch,StartWorkOrderCompleteAuditWorkflow"],
+        Assert.Equal(["Start:Create,Dispatch,StratFaultAnalysisWorkflow", "Start:Create,Dispatch,StartWorkOrderCompleteAuditWorkflow"],
             [await BackFill(crucial), await BackFill(plain)]);
     }
 

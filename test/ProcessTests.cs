@@ -161,19 +161,26 @@ public class ProcessTests(HostFixture host) : IClassFixture<HostFixture>
     }
 
     [Fact]
-    public async Task Pause_through_the_audit_workflow_records_the_application_and_leaves_the_process_running()
+    public async Task Pause_through_the_audit_workflow_records_the_application_and_the_approval_callback_alone_pauses_for_the_processor()
     {
         var order = await host.OrderAsync("Pause pump", LisiId);
         await host.DoAsync(LisiId, "processing-order", order);
+        object Approval(Guid user) => new { workOrderId = order["id"], orderProcessId = order.Of(LisiId)["id"], remark = "approved", userId = user };
+        var beforeApplication = await RefusedAsync(Zhangsan, "pause-order", Approval(LisiId));
         await host.OkAsync(Lisi, Service, "pause", new { input = new { orderId = order["id"], orderProcessId = order.Of(LisiId)["id"], remark = "parts" } });
+        var applied = (await host.GetAsync(order)).Of(LisiId);
+        var records = await RecordsAsync(new { orderId = order["id"] });
 
-        Assert.Equal(1, (int)(await host.GetAsync(order)).Of(LisiId)["processStatus"]!);
-        Assert.Equal("【李四】发起了暂停申请。", (string)(await RecordsAsync(new { orderId = order["id"] }))["items"]![0]!["processInfo"]!);
+        Assert.Equal((1, "【李四】发起了暂停申请。"), ((int)applied["processStatus"]!, (string)records["items"]![0]!["processInfo"]!));
+        Assert.Equal(("WorkOrder:YouAreNotProcessor", HttpStatusCode.Unauthorized, "WorkOrder:YouAreNotProcessor"),
+            (beforeApplication, (await host.CallAsync(null, Service, "pause-order", Approval(LisiId))).Status, await RefusedAsync(Admin, "pause-order", Approval(ZhangsanId))));
+        await host.OkAsync(Admin, Service, "pause-order", Approval(LisiId));
+        Assert.Equal(4, (int)(await host.GetAsync(order)).Of(LisiId)["processStatus"]!);
     }
 
-    /// <summary>Pauses the user's process as the pause-audit workflow's callback would, with no signed-in user.</summary>
-    private Task<JToken?> PauseOrderAsync(JToken order, Guid user) => host.OkAsync(null, Service, "pause-order",
-        new { workOrderId = order["id"], orderProcessId = order.Of(user)["id"], remark = "approved", userId = user });
+    /// <summary>The user pauses their own process.</summary>
+    private Task<JToken?> PauseOrderAsync(JToken order, Guid user) => host.OkAsync(OrderProcessing.Name(user), Service, "pause-order",
+        new { workOrderId = order["id"], orderProcessId = order.Of(user)["id"], remark = "approved" });
 
     [Fact]
     public async Task Pause_order_pauses_the_process_and_the_order_once_every_process_is_paused()
@@ -345,4 +352,9 @@ public class FaultAnalysisFixture() : HostFixture(new()
 });
 
 public class FaultAnalysisTests(FaultAnalysisFixture host) : CompletionTests<FaultAnalysisFixture>(host, OrderStatus.Audit,
-    [OrderLogTypes.StartFaultAnalysisFlowable, OrderLogTypes.FlowStarted], OrderStatus.Audit);
+    [OrderLogTypes.StartFaultAnalysisFlowable], OrderStatus.Audit);
+
+public class FaultAnalysisOnlyFixture() : HostFixture(new() { ["Workflows:work-order.fault.analysis"] = "true" });
+
+public class FaultAnalysisOnlyTests(FaultAnalysisOnlyFixture host) : CompletionTests<FaultAnalysisOnlyFixture>(host, OrderStatus.Audit,
+    [OrderLogTypes.StartFaultAnalysisFlowable], OrderStatus.Completed);

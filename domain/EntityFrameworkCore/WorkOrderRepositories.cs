@@ -52,14 +52,15 @@ public class EfCoreOrderRepository : WorkOrderRepository<Order>, IOrderRepositor
         Details(includeDetails).Where(x => ids.Contains(x.Id)).ToListAsync();
 
     public Task<long> GetCountAsync(string filter = null, IEnumerable<Guid> pendingIds = null, Guid? categoryId = null,
-        Guid? creatorId = null, Guid? pendingAssignee = null, bool? isDeferred = null, bool? isSupplement = null) =>
-        Filter(Query, filter, pendingIds, categoryId, creatorId, pendingAssignee, isDeferred, isSupplement).LongCountAsync();
+        Guid? creatorId = null, Guid? pendingAssignee = null, bool? isDeferred = null, bool? isSupplement = null, Guid? processingAssignee = null) =>
+        Filter(Query, filter, pendingIds, categoryId, creatorId, pendingAssignee, isDeferred, isSupplement, processingAssignee).LongCountAsync();
 
     public Task<List<Order>> GetListAsync(string filter = null, IEnumerable<Guid> pendingIds = null, Guid? categoryId = null,
         Guid? creatorId = null, Guid? pendingAssignee = null, bool? isDeferred = null, bool? isSupplement = null,
-        bool orderByNewColumn = false, int? maxResultCount = null, int? skipCount = null, string sorting = null)
+        bool orderByNewColumn = false, int? maxResultCount = null, int? skipCount = null, string sorting = null,
+        Guid? processingAssignee = null)
     {
-        var query = Filter(IncludeDetails(Query), filter, pendingIds, categoryId, creatorId, pendingAssignee, isDeferred, isSupplement);
+        var query = Filter(IncludeDetails(Query), filter, pendingIds, categoryId, creatorId, pendingAssignee, isDeferred, isSupplement, processingAssignee);
         query = !sorting.IsNullOrWhiteSpace() ? query.OrderBy(sorting)
             : orderByNewColumn ? query.OrderByDescending(x => x.CreationTime) : query.OrderBy(x => x.CreationTime);
         return Page(query, skipCount, maxResultCount).ToListAsync();
@@ -67,7 +68,7 @@ public class EfCoreOrderRepository : WorkOrderRepository<Order>, IOrderRepositor
 
     /// <summary>The filters shared by the order lists and their counts.</summary>
     private IQueryable<Order> Filter(IQueryable<Order> query, string filter, IEnumerable<Guid> pendingIds, Guid? categoryId,
-        Guid? creatorId, Guid? pendingAssignee, bool? isDeferred, bool? isSupplement)
+        Guid? creatorId, Guid? pendingAssignee, bool? isDeferred, bool? isSupplement, Guid? processingAssignee)
     {
         var ouIds = pendingIds?.Select(x => (Guid?)x).ToList();
         var now = DateTime.Now;
@@ -79,6 +80,9 @@ public class EfCoreOrderRepository : WorkOrderRepository<Order>, IOrderRepositor
         if (pendingAssignee != null)
             query = query.Where(x => DbContext.OrderProcesses.Any(p => p.OrderId == x.Id && p.CurrentProcessor == pendingAssignee
                 && p.ProcessStatus != ProcessStatus.Completed && p.ProcessStatus != ProcessStatus.Close));
+        if (processingAssignee != null)
+            query = query.Where(x => DbContext.OrderProcesses.Any(p => p.OrderId == x.Id && p.CurrentProcessor == processingAssignee
+                && p.ProcessStatus == ProcessStatus.Processing));
         if (isDeferred == true) query = query.Where(x => x.PlanEndTime != null && x.PlanEndTime < now && !Finished.Contains(x.Status));
         if (isDeferred == false) query = query.Where(x => x.PlanEndTime == null || x.PlanEndTime >= now || Finished.Contains(x.Status));
         if (isSupplement != null) query = query.Where(x => x.IsSupplement == isSupplement);

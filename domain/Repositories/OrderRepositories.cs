@@ -10,10 +10,11 @@ public interface IOrderRepository : IRepository<Order, Guid>
     Task<List<Order>> GetListbySourceAsync(Guid sourceId);
     Task<List<Order>> GetListbyIdsAsync(bool includeDetails, params Guid[] ids);
     Task<long> GetCountAsync(string filter = null, IEnumerable<Guid> pendingIds = null, Guid? categoryId = null,
-        Guid? creatorId = null, Guid? pendingAssignee = null, bool? isDeferred = null, bool? isSupplement = null);
+        Guid? creatorId = null, Guid? pendingAssignee = null, bool? isDeferred = null, bool? isSupplement = null, Guid? processingAssignee = null);
     Task<List<Order>> GetListAsync(string filter = null, IEnumerable<Guid> pendingIds = null, Guid? categoryId = null,
         Guid? creatorId = null, Guid? pendingAssignee = null, bool? isDeferred = null, bool? isSupplement = null,
-        bool orderByNewColumn = false, int? maxResultCount = null, int? skipCount = null, string sorting = null);
+        bool orderByNewColumn = false, int? maxResultCount = null, int? skipCount = null, string sorting = null,
+        Guid? processingAssignee = null);
 }
 
 /// <summary>Counts orders for titles and statistics.</summary>

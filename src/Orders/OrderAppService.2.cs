@@ -40,7 +40,7 @@ public partial class OrderAppService : WorkOrderAppService, IOrderAppService
         {
             var prodto = ObjectMapper.Map<OrderProcess, OrderProcessDto>(process);
             var trs = transgroup.FirstOrDefault(x => x.Key == process.Id);
-            prodto.Transforms = trs.Select(x => ObjectMapper.Map<OrderTransformation, OrderTransformDto>(x)).ToList();
+            prodto.Transforms = (trs ?? Enumerable.Empty<OrderTransformation>()).Select(x => ObjectMapper.Map<OrderTransformation, OrderTransformDto>(x)).ToList();
 
             if (prodto.CurrentProcessor != null)
             {
@@ -111,6 +111,7 @@ public partial class OrderAppService : WorkOrderAppService, IOrderAppService
     {
         var order = await _orderRepository.FindAsync(id, true) ??
                     throw new JalrizoUserFriendlyException(ErrorDescriber.OrderNotFound);
+        await AuthorizationService.CheckAsync(order, CommonOperations.Update);
         if (!input.Description.IsNullOrEmpty())
             order.SetDescription(input.Description);
         if (!input.Contacts.IsNullOrEmpty())
@@ -144,8 +145,9 @@ public partial class OrderAppService : WorkOrderAppService, IOrderAppService
 
         if (input.CopyToUsers.Any())
         {
-            await _chatChannelAppService.JoinAsync((Guid)order.ChatChannelId!,
-                                                   new UserListDto { UserIds = input.CopyToUsers.Select(x => x.UserId).ToList() });
+            if (order.ChatChannelId.HasValue)
+                await _chatChannelAppService.JoinAsync((Guid)order.ChatChannelId!,
+                                                       new UserListDto { UserIds = input.CopyToUsers.Select(x => x.UserId).ToList() });
             await _orderManager.CopyToUsers(order, ObjectMapper.Map<List<WithUserIdDto>, List<WithUserId>>(input.CopyToUsers));
         }
 
@@ -202,7 +204,8 @@ public partial class OrderAppService : WorkOrderAppService, IOrderAppService
     [UnitOfWork]
     public async Task DeleteAsync(Guid id)
     {
-        var order = (await _orderRepository.FindAsync(id, true))!;
+        var order = await _orderRepository.FindAsync(id, true) ??
+                    throw new JalrizoUserFriendlyException(ErrorDescriber.OrderNotFound);
         await AuthorizationService.CheckAsync(order, CommonOperations.Delete);
         if (order.Status == OrderStatus.Close || order.Status == OrderStatus.closed) throw new JalrizoUserFriendlyException(ErrorDescriber.YouAreNotProcessor);
 
@@ -237,7 +240,8 @@ public partial class OrderAppService : WorkOrderAppService, IOrderAppService
     [UnitOfWork]
     public async Task<WorkOrderDto> GetAsync(Guid id)
     {
-        var o = await _orderRepository.FindDetailsAsync(id, true);
+        var o = await _orderRepository.FindDetailsAsync(id, true) ??
+                throw new JalrizoUserFriendlyException(ErrorDescriber.OrderNotFound);
 
         var result = await MapOrderToGetDtoAsync(o);
         await MapOrderLogAsync(result);
@@ -254,7 +258,8 @@ public partial class OrderAppService : WorkOrderAppService, IOrderAppService
     {
         var order = await _distributedCache.GetOrAddAsync(GetOrderCodeCacheKey(code), async () =>
         {
-            var o = await _orderRepository.FindByCodeAsync(code, true);
+            var o = await _orderRepository.FindByCodeAsync(code, true) ??
+                    throw new JalrizoUserFriendlyException(ErrorDescriber.OrderNotFound);
 
             var result = await MapOrderToGetDtoAsync(o);
             await MapOrderLogAsync(result);

@@ -440,8 +440,7 @@ namespace Jalrinix.WorkOrder.Orders
                                 dbOrder.SetWorkflowTemplate(instanceDto.ProcessDefinitionKey
                                 , instanceDto.ProcessInstanceId);
                                 // A running fault-analysis workflow leaves the order in the
-                                // started status. If the completion workflow is not enabled, the
-                                // branch below then sets the status to completed.
+                                // started status; its callback then ends or audits the order.
                                 dbOrder.SetStatus(OrderStatus.Start, input.RealEndTime);
                                 dbOrder.SetDevice(device?.AssetId,
                                                 device?.DeviceId,
@@ -456,7 +455,7 @@ namespace Jalrinix.WorkOrder.Orders
                     }
 
                     //尝试发起审批流程
-                    if (await _workflowDefinitionManager.IsEnabledAsync("work-order.complete.order.process"))
+                    if (dbOrder.Status != OrderStatus.Start && await _workflowDefinitionManager.IsEnabledAsync("work-order.complete.order.process"))
                     {
                         Logger.LogInformation("工单完成流程已启用");
                         // When the completion workflow is enabled, the order stays started whether
@@ -472,7 +471,7 @@ namespace Jalrinix.WorkOrder.Orders
                         }
                         dbOrder.SetStatus(OrderStatus.Start, input.RealEndTime);
                     }
-                    else
+                    else if (dbOrder.Status != OrderStatus.Start)
                     {
                         //直接转为完成
                         dbOrder.SetStatus(OrderStatus.Completed, null);
@@ -481,13 +480,12 @@ namespace Jalrinix.WorkOrder.Orders
                 }
 
                 // The update is saved immediately, before the unit of work completes.
-                dbOrder = await _orderRepository.UpdateAsync(dbOrder, true);
+                order = await _orderRepository.UpdateAsync(dbOrder, true);
                 await uow.CompleteAsync();
             }
             #endregion
 
-            // The order mapped here is the instance saved in the first unit of work, not the
-            // reloaded and updated one.
+            // The order mapped here is the reloaded and updated one.
             return await MapOrderToGetDtoAsync(order);
         }
 

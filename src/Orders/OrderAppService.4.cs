@@ -103,13 +103,13 @@ public partial class OrderAppService
             isDeferred: input.IsDeferred,
             categoryId: input.CategoryId,
             pendingIds: orgIds,
-            pendingAssignee: userId,
+            processingAssignee: userId,
             isSupplement: input.IsSupplement);
         var list = await _orderRepository.GetListAsync(
             filter: input.Filter,
             pendingIds: orgIds,
             categoryId: input.CategoryId,
-            pendingAssignee: userId,
+            processingAssignee: userId,
             isDeferred: input.IsDeferred,
             isSupplement: input.IsSupplement,
             orderByNewColumn: true,

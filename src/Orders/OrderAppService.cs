@@ -313,12 +313,11 @@ namespace Jalrinix.WorkOrder.Orders
         /// </summary>
         protected virtual async Task<ListResultDto<HdOrganizationUnitWithDetailsDto>> GetAllOrganizationUnitsAsync()
         {
-            // Cached in process memory under the method name with no expiry set on the entry, so
-            // the first department list loaded stays until the memory cache evicts it or the
-            // process restarts; department changes made later are not seen here. The key carries
-            // no tenant, so every caller in the process shares the one list.
-            return await MemoryCache.GetOrCreateAsync(nameof(GetAllOrganizationUnitsAsync), async (e) =>
+            // Cached in process memory per tenant for five minutes, so department changes are seen
+            // once the entry expires.
+            return await MemoryCache.GetOrCreateAsync(nameof(GetAllOrganizationUnitsAsync) + CurrentTenant.Id, async (e) =>
             {
+                e.AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(5);
                 return new ListResultDto<HdOrganizationUnitWithDetailsDto>(
                     (await _hdOrganizationUnitLookupAppService.GetListAsync(OrganizationUnitCache)).Items.ToList());
             });

@@ -75,13 +75,22 @@ public class OrderAuthorizationHandler : AuthorizationHandler<OperationAuthoriza
             return;
         }
 
+        if (
+            requirement.Name == CommonOperations.Update.Name
+            && await HasBingFormPermissions(context, resource)
+        )
+        {
+            context.Succeed(requirement);
+            return;
+        }
+
         // Reached for unknown operations and for known ones whose check returned false.
         context.Fail();
     }
 
     /// <summary>
-    /// Binding a form needs both the update permission and being the order's creator; an order with
-    /// no creator can never be bound.
+    /// Binding a form, like updating the order, needs both the update permission and being the
+    /// order's creator; an order with no creator can never be bound or updated.
     /// </summary>
     private async Task<bool> HasBingFormPermissions(AuthorizationHandlerContext context, Order resource)
     {

@@ -143,7 +143,8 @@ namespace Jalrinix.WorkOrder.Processing
                     }
                 }
 
-                if ((await _workflowDefinitionManager.IsEnabledAsync("work-order.complete.order.process"))!)
+                //故障分析流程进行中时，由其回调继续完成流程
+                if (order.Status != OrderStatus.Audit && (await _workflowDefinitionManager.IsEnabledAsync("work-order.complete.order.process"))!)
                 {
                     Logger.LogInformation("工单完成流程已启用");
                     var pid = await _abpFlowableHelper.TryStartCompleteOrderAuditWorkflowAsync(order);
@@ -155,7 +156,7 @@ namespace Jalrinix.WorkOrder.Processing
                 
                     order.SetStatus(OrderStatus.Audit, endTime: endTime);
                 }
-                else
+                else if (order.Status != OrderStatus.Audit)
                 {
                     order.SetStatus(OrderStatus.Completed);
                 }
@@ -677,6 +678,8 @@ namespace Jalrinix.WorkOrder.Processing
                     await _orderProcessRecordRepository.InsertAsync(record, true);
                     return;
                 }
+
+                throw new UserFriendlyException("暂停审批流程发起失败！");
             }
             else
             {
@@ -687,7 +690,6 @@ namespace Jalrinix.WorkOrder.Processing
         /// <summary>
         /// 暂停工单
         /// </summary>
-        [AllowAnonymous]
         public async Task PauseOrderAsync(Guid workOrderId, Guid orderProcessId, string remark,Guid? userId=null)
         {
             userId ??= CurrentUser.GetId();
@@ -707,6 +709,11 @@ namespace Jalrinix.WorkOrder.Processing
             if (process.ProcessStatus == ProcessStatus.Pause)
             {
                 return;
+            }
+
+            if (process.CurrentProcessor != userId || (userId != CurrentUser.Id && process.PauseOrderProcessInstanceId.IsNullOrEmpty()))
+            {
+                throw new JalrizoUserFriendlyException(ErrorDescriber.YouAreNotProcessor);
             }
 
             var orderPauseRecord = new OrderPauseRecord(GuidGenerator.Create(), workOrderId, orderProcessId,
@@ -845,12 +852,12 @@ namespace Jalrinix.WorkOrder.Processing
 
             if (input.Audited.HasValue)
             {
-                extraForm.Audited = true;
+                extraForm.Audited = input.Audited.Value;
             }
 
             if (input.Submitted.HasValue)
             {
-                extraForm.Submitted = true;
+                extraForm.Submitted = input.Submitted.Value;
             }
 
             extraForm.SetCompleted();
