@@ -89,8 +89,8 @@ public class OrderAuthorizationHandler : AuthorizationHandler<OperationAuthoriza
     }
 
     /// <summary>
-    /// Binding a form, like updating the order, needs both the update permission and being the
-    /// order's creator; an order with no creator can never be bound or updated.
+    /// Binding a form needs both the update permission and being the order's creator; an order with
+    /// no creator can never be bound. Updating the order takes the same rule.
     /// </summary>
     private async Task<bool> HasBingFormPermissions(AuthorizationHandlerContext context, Order resource)
     {
