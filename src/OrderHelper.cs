@@ -44,12 +44,12 @@ namespace Jalrinix.WorkOrder
         }
 
         /// <summary>
-        /// Builds a timestamp plus a five-digit sequence, e.g. order 41 at 14:05 on a day gives
+        /// Builds a timestamp plus a five-digit sequence, e.g. count 41 at 14:05 on a day gives
         /// "...1405" + "00042"; values past 99999 grow longer rather than truncate.
         /// </summary>
-        public string GenerateDefaultTitle(long order)
+        public string GenerateDefaultTitle(long count)
         {
-            return $"{Clock.Now.ToString("yyyyMMddHHmm") + (order + 1).ToString().PadLeft(5, '0')}";
+            return $"{Clock.Now.ToString("yyyyMMddHHmm") + (count + 1).ToString().PadLeft(5, '0')}";
         }
         /// <summary>
         /// Falls back to a title without the creator when the user lookup throws, so title

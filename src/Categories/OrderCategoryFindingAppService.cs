@@ -36,8 +36,8 @@ public class OrderCategoryFindingAppService : WorkOrderAppService, IOrderCategor
         // without one gets a null id.
         foreach (var categoryDto in dtos)
         {
-            var hd = await Repository.GetDefaultFormAsync(categoryDto.Id);
-            categoryDto.DefaultFormId = hd?.Id;
+            var defaultForm = await Repository.GetDefaultFormAsync(categoryDto.Id);
+            categoryDto.DefaultFormId = defaultForm?.Id;
         }
 
         return new PagedResultDto<OrderCategoryDto>(count, dtos);
@@ -59,8 +59,8 @@ public class OrderCategoryFindingAppService : WorkOrderAppService, IOrderCategor
         {
             // The default form depends only on the category, so every iteration asks for the same
             // value.
-            var defalutForm = await Repository.GetDefaultFormAsync(input.CategoryId);
-            formDto.IsDefault = defalutForm != null && defalutForm.Id == formDto.Id;
+            var defaultForm = await Repository.GetDefaultFormAsync(input.CategoryId);
+            formDto.IsDefault = defaultForm != null && defaultForm.Id == formDto.Id;
 
             // Finds the entity a DTO was mapped from by id to reach its tags.
             var form = forms.FirstOrDefault(x => x.Id == formDto.Id);

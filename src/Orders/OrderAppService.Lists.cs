@@ -139,12 +139,12 @@ public partial class OrderAppService
     /// <summary>
     /// 子工单均未被未关闭的工单作为来源时可再创建工单
     /// </summary>
-    public async Task<bool> IsCreateByChildOrderAsync(Guid sourceId, List<Guid> childIds, Guid? orderId)
+    public async Task<bool> IsCreateByChildOrderAsync(Guid sourceId, List<Guid> childIds, Guid? excludeOrderId)
     {
         foreach (var childId in childIds)
         {
             var orders = await _orderRepository.GetListbySourceAsync(childId);
-            if (orders.Any(x => x.Id != orderId && x.Status != OrderStatus.Close && x.Status != OrderStatus.closed))
+            if (orders.Any(x => x.Id != excludeOrderId && x.Status != OrderStatus.Close && x.Status != OrderStatus.closed))
             {
                 return false;
             }

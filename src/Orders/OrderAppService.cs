@@ -110,7 +110,7 @@ namespace Jalrinix.WorkOrder.Orders
             IFaultRecordManagementAppService faultRecordManagementAppService,
             IOrderLogManager orderLogManager,
             IOrderProcessAppService orderProcessAppService,
-            IDistributedCache<Order> distributedCache1,
+            IDistributedCache<Order> orderDistributedCache,
             IWorkOrderEscPusher workOrderEscPusher,
             IProcessInstanceAppService processInstanceAppService,
             IWorkflowDefinitionManager workflowDefinitionManager,
@@ -140,7 +140,7 @@ namespace Jalrinix.WorkOrder.Orders
             _faultRecordManagementAppService = faultRecordManagementAppService;
             _orderLogManager = orderLogManager;
             _orderProcessAppService = orderProcessAppService;
-            DistributedCache = distributedCache1;
+            DistributedCache = orderDistributedCache;
             _workOrderEscPusher = workOrderEscPusher;
             _processInstanceAppService = processInstanceAppService;
             _workflowDefinitionManager = workflowDefinitionManager;

@@ -68,7 +68,7 @@ public class OrderAuthorizationHandler : AuthorizationHandler<OperationAuthoriza
 
         if (
             requirement.Name == OrderOperations.BindForm.Name
-            && await HasBingFormPermissions(context, resource)
+            && await HasBindFormPermissions(context, resource)
         )
         {
             context.Succeed(requirement);
@@ -77,7 +77,7 @@ public class OrderAuthorizationHandler : AuthorizationHandler<OperationAuthoriza
 
         if (
             requirement.Name == CommonOperations.Update.Name
-            && await HasBingFormPermissions(context, resource)
+            && await HasBindFormPermissions(context, resource)
         )
         {
             context.Succeed(requirement);
@@ -92,7 +92,7 @@ public class OrderAuthorizationHandler : AuthorizationHandler<OperationAuthoriza
     /// Binding a form needs both the update permission and being the order's creator; an order with
     /// no creator can never be bound. Updating the order takes the same rule.
     /// </summary>
-    private async Task<bool> HasBingFormPermissions(AuthorizationHandlerContext context, Order resource)
+    private async Task<bool> HasBindFormPermissions(AuthorizationHandlerContext context, Order resource)
     {
         if (
             await _permissionChecker.IsGrantedAsync(context.User, "WorkOrder.Order.Update")

@@ -111,10 +111,10 @@ namespace Jalrinix.WorkOrder.Processing
             await _orderProcessRecordRepository.InsertAsync(record);
         }
 
-        private async Task CheckOrtherProcessStatus(Order order, Guid processId, bool isClose = false, DateTime? endTime = null)
+        private async Task CheckOtherProcessStatus(Order order, Guid processId, bool isClose = false, DateTime? endTime = null)
         {
-            var orterProcesss = await _orderProcessRepository.GetOthersAsync(order.Id, processId);
-            if (orterProcesss.All(x => x.ProcessStatus is ProcessStatus.Completed or ProcessStatus.Close) && !isClose)
+            var otherProcesses = await _orderProcessRepository.GetOthersAsync(order.Id, processId);
+            if (otherProcesses.All(x => x.ProcessStatus is ProcessStatus.Completed or ProcessStatus.Close) && !isClose)
             {
                 Logger.LogInformation("判断发起故障分析流程还是多级审批");
                 if ((await _workflowDefinitionManager.IsEnabledAsync("work-order.fault.analysis"))!)
@@ -128,16 +128,16 @@ namespace Jalrinix.WorkOrder.Processing
                             if (assetAndDeviceData!.DeviceId != null && assetAndDeviceData.IsCrucial)
                             {
                                 Logger.LogInformation("尝试发起故障分析Java流程");
-                                var r = await _abpFlowableHelper
+                                var instanceDto = await _abpFlowableHelper
                                     .TryStartWorkOrderFaultAnalysisFlowInstanceAsync(order, (Guid)assetAndDeviceData.DeviceId,
                                         assetAndDeviceData?.DeviceCode, assetAndDeviceData?.DeviceName,
                                         assetAndDeviceData?.AssetId, assetAndDeviceData?.Position);
 
-                                order.SetWorkflowTemplate(r.ProcessDefinitionKey, r.ProcessInstanceId);
+                                order.SetWorkflowTemplate(instanceDto.ProcessDefinitionKey, instanceDto.ProcessInstanceId);
                                 order.SetStatus(OrderStatus.Audit, endTime: endTime);
                                 order.SetDevice(assetAndDeviceData?.AssetId, assetAndDeviceData?.DeviceId, assetAndDeviceData?.DeviceCode, assetAndDeviceData?.DeviceName, order.FaultTime);
                                 await _orderLogManager.LogAsync(order.Id, CurrentUser.GetId(),
-                                    OrderLogTypes.StartFaultAnalysisFlowable, "工单发起故障分析流程。", r.ProcessInstanceId);
+                                    OrderLogTypes.StartFaultAnalysisFlowable, "工单发起故障分析流程。", instanceDto.ProcessInstanceId);
                             }
                         }
                     }
@@ -458,7 +458,7 @@ namespace Jalrinix.WorkOrder.Processing
                     order.SetRealStartEndTime(order.RealStartTime, DateTime.Now);
                     await _orderProcessManager.CompleteOrderProcessAsync(process, input.StartTime,
                         input.FinishTime);
-                    await CheckOrtherProcessStatus(order, process.Id, false, input.FinishTime);
+                    await CheckOtherProcessStatus(order, process.Id, false, input.FinishTime);
                     Logger.LogInformation("发起工单用户位置事件");
                     await this._distributedEventBus.PublishAsync(new OrderUserLocationEto
                     {

@@ -16,13 +16,13 @@ namespace Jalrinix.WorkOrder.Workflows
             {
                 // Each Define call here is made on the definition returned by the previous one, so
                 // the four workflows form one chain of nesting rather than siblings.
-                var item = workOrderWorkflowDefinitionGroup.Define(new WorkflowDefinition
+                var faultAnalysisWorkflowDefinition = workOrderWorkflowDefinitionGroup.Define(new WorkflowDefinition
                 {
                     BusinessKey = $"work-order.fault.analysis",
                     BusinessName = $"故障分析",
                     IsEnabled = false
                 });
-                var orderPauseWorkflowDefinition = item.Define(new WorkflowDefinition
+                var orderPauseWorkflowDefinition = faultAnalysisWorkflowDefinition.Define(new WorkflowDefinition
                 {
                     BusinessKey = $"work-order.pause.order",
                     BusinessName = $"暂停工单",
