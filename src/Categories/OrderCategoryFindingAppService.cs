@@ -30,7 +30,7 @@ public class OrderCategoryFindingAppService : WorkOrderAppService, IOrderCategor
         var list = await this.Repository.GetListAsync(input.Filter, input.Sorting, input.SkipCount,
             input.MaxResultCount);
 
-        var dtos = list.Select<Category, OrderCategoryDto>(x => this.ObjectMapper.Map<Category, OrderCategoryDto>(x))
+        var dtos = list.Select(x => this.ObjectMapper.Map<Category, OrderCategoryDto>(x))
             .ToList();
         // Each category costs one more repository call to find its default form; a category
         // without one gets a null id.
@@ -53,7 +53,7 @@ public class OrderCategoryFindingAppService : WorkOrderAppService, IOrderCategor
         var forms = await Repository.GetFormListAsync(input.CategoryId, input.Filter, true, input.Sorting,
             input.SkipCount, input.MaxResultCount);
 
-        var formDtos = forms.Select<DynamicForm.Forms.Form, DynamicForm.Forms.FormDto>(x
+        var formDtos = forms.Select(x
             => this.ObjectMapper.Map<DynamicForm.Forms.Form, DynamicForm.Forms.FormDto>(x)).ToList();
         foreach (var formDto in formDtos)
         {

@@ -23,7 +23,6 @@ using Microsoft.Extensions.Caching.Distributed;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.BackgroundJobs;
 using Volo.Abp.Caching;
-using SourceDto = Jalrinix.WorkOrder.Orders.SourceDto;
 
 namespace Jalrinix.WorkOrder.Orders;
 

@@ -146,7 +146,7 @@ public partial class OrderAppService : WorkOrderAppService, IOrderAppService
         if (input.CopyToUsers.Any())
         {
             if (order.ChatChannelId.HasValue)
-                await _chatChannelAppService.JoinAsync((Guid)order.ChatChannelId!,
+                await _chatChannelAppService.JoinAsync(order.ChatChannelId.Value,
                                                        new UserListDto { UserIds = input.CopyToUsers.Select(x => x.UserId).ToList() });
             await _orderManager.CopyToUsers(order, ObjectMapper.Map<List<WithUserIdDto>, List<WithUserId>>(input.CopyToUsers));
         }

@@ -163,8 +163,7 @@ namespace Jalrinix.WorkOrder.Orders
             // Orders without a creator keep whatever Creator the base mapping set.
             if (order.CreatorId.HasValue)
             {
-                var getCreator = await _userMapper.MapByIdAsync(order.CreatorId.Value);
-                result.Creator = getCreator;
+                result.Creator = await _userMapper.MapByIdAsync(order.CreatorId.Value);
             }
 
             // Tag links whose Tag is not loaded or is missing are skipped, so the result can be

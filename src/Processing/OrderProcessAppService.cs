@@ -117,7 +117,7 @@ namespace Jalrinix.WorkOrder.Processing
             if (otherProcesses.All(x => x.ProcessStatus is ProcessStatus.Completed or ProcessStatus.Close) && !isClose)
             {
                 Logger.LogInformation("判断发起故障分析流程还是多级审批");
-                if ((await _workflowDefinitionManager.IsEnabledAsync("work-order.fault.analysis"))!)
+                if (await _workflowDefinitionManager.IsEnabledAsync("work-order.fault.analysis"))
                 {
                     Logger.LogInformation("故障分析流程已启用");
                     if (order.DeviceId != null && order.DeviceId != Guid.Empty)
@@ -144,7 +144,7 @@ namespace Jalrinix.WorkOrder.Processing
                 }
 
                 //故障分析流程进行中时，由其回调继续完成流程
-                if (order.Status != OrderStatus.Audit && (await _workflowDefinitionManager.IsEnabledAsync("work-order.complete.order.process"))!)
+                if (order.Status != OrderStatus.Audit && await _workflowDefinitionManager.IsEnabledAsync("work-order.complete.order.process"))
                 {
                     Logger.LogInformation("工单完成流程已启用");
                     var pid = await _abpFlowableHelper.TryStartCompleteOrderAuditWorkflowAsync(order);
@@ -424,7 +424,7 @@ namespace Jalrinix.WorkOrder.Processing
             //流转工单
             if (input.ProcessType == ProcessOrderConsts.ProcessType.Transform)
             {//指派工单
-                if (input.NextProcessor != null && input.NextProcessor!=null)
+                if (input.NextProcessor != null)
                 {
                     var user = await _userMapper.MapByIdAsync(input.NextProcessor.Value);
                     msg += $"【{CurrentUser.GetFullName()}】流转工单给【{user?.GetFullName()}】";
@@ -560,7 +560,7 @@ namespace Jalrinix.WorkOrder.Processing
             if (input.Result == ProcessInstanceResult.Complete)
             {
                 Logger.LogInformation($"关键设备工单故障分析流程结束:{input.Result}！");
-                if ((await _workflowDefinitionManager.IsEnabledAsync("work-order.complete.order.process"))!)
+                if (await _workflowDefinitionManager.IsEnabledAsync("work-order.complete.order.process"))
                 {
                     var pid = await _abpFlowableHelper.TryStartCompleteOrderAuditWorkflowAsync(order);
                     if (!pid.IsNullOrEmpty())
@@ -660,7 +660,7 @@ namespace Jalrinix.WorkOrder.Processing
             }
 
             //如果启用了暂停审核
-            if ((await _workflowDefinitionManager.IsEnabledAsync("work-order.pause.order"))!)
+            if (await _workflowDefinitionManager.IsEnabledAsync("work-order.pause.order"))
             {
                 var workOrder = await _orderRepository.GetAsync(input.OrderId);
                 var pid = await _abpFlowableHelper.TryStartPauseOrderAuditWorkflowAsync(workOrder, op, input.Remark);
