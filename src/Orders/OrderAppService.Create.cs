@@ -56,7 +56,7 @@ namespace Jalrinix.WorkOrder.Orders
             // submission is rejected as a repeat.
             if (token != null)
             {
-                throw new UserFriendlyException(message: "请不要重复提交", code: null, details: null, exception: null, logLevel: LogLevel.Warning);
+                throw new UserFriendlyException(message: "请不要重复提交", code: null, details: null, innerException: null, logLevel: LogLevel.Warning);
             }
             var preOrder = await _orderRepository.FindByCreateTokenAsync(input.CreateToken);
             // An existing order with this token that is still waiting or started is returned as
