@@ -125,7 +125,7 @@ namespace Jalrinix.WorkOrder.Processing
                         var assetAndDeviceData = await AssetAndDeviceManager.FindAsync(order.DeviceId.Value);
                         if (assetAndDeviceData != null)
                         {
-                            if (assetAndDeviceData!.DeviceId != null && assetAndDeviceData.IsCrucial)
+                            if (assetAndDeviceData.DeviceId != null && assetAndDeviceData.IsCrucial)
                             {
                                 Logger.LogInformation("尝试发起故障分析Java流程");
                                 var instanceDto = await _abpFlowableHelper
@@ -446,7 +446,7 @@ namespace Jalrinix.WorkOrder.Processing
             {
                 if (input.NextProcessor != null)
                 {
-                    if (input.NextProcessor!.Equals(uid))
+                    if (input.NextProcessor.Equals(uid))
                     {
                         msg += $"【{CurrentUser.GetFullName()}】更新了处理进度。";
                     }
